@@ -18,7 +18,7 @@ namespace MissingAnimations {
       Piece pc = c.GetComponentInParent<Piece>();
       // Uses the owning piece's name, or the root's name when there is no Piece. Lowercasing makes
       // the match case-insensitive.
-      string n = (pc ? pc.gameObject : c.transform.root).name.ToLowerInvariant();
+      string n = (pc ? pc.gameObject : c.transform.root.gameObject).name.ToLowerInvariant();
       return n.Contains("bathtub");
     }
 

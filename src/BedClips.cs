@@ -15,7 +15,7 @@ namespace MissingAnimations {
     internal static string ForBed(Bed b) {
       if (!b) return null;
       Piece pp = b.GetComponentInParent<Piece>();
-      string n = (pp ? pp.gameObject : b.transform.root).name.ToLowerInvariant();
+      string n = (pp ? pp.gameObject : b.transform.root.gameObject).name.ToLowerInvariant();
       // The result is a clip key. Any other name returns null, and the callers then leave that bed
       // to the game's own animation.
       if (n.StartsWith("piece_bed02")) return "piece_bed02";
