@@ -37,6 +37,21 @@ namespace MissingAnimations.Tests {
             return box;
         }
 
+        /// <summary>A seat piece at <paramref name="at"/> facing +z: a 0.45 m box with its attach point on top.</summary>
+        internal static Chair Chair(string name, Vector3 at, string animation = "attach_chair") {
+            var piece = new GameObject(name);
+            piece.AddComponent<Piece>();
+            piece.transform.position = at;
+            Box("seat", at + new Vector3(0f, 0.22f, 0f), new Vector3(0.5f, 0.45f, 0.5f), piece.transform);
+            var point = new GameObject("attach").transform;
+            point.SetParent(piece.transform, false);
+            point.localPosition = new Vector3(0f, 0.45f, 0f);
+            var c = piece.AddComponent<Chair>();
+            c.m_attachPoint = point;
+            c.m_attachAnimation = animation;
+            return c;
+        }
+
         /// <summary>The local player, standing at <paramref name="at"/> and facing <paramref name="facing"/>.</summary>
         internal static Player Spawn(Vector3 at, Vector3 facing) => Player.Spawn(at, Quaternion.LookRotation(facing, Vector3.up));
 
