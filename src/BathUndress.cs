@@ -27,7 +27,7 @@ namespace MissingAnimations {
     internal static bool InBath(VisEquipment v) {
       try {
         Player p = v ? fPlayer(v) : null;
-        if (!p || !MotionSettings.BathUndress.Value) return false;
+        if (!p || !MotionSettings.BathUndress.Value && !Net.IsLocal(p)) return false;
         // The local player decides and writes the flag; other players read it from their ZDO.
         if (Net.IsLocal(p)) {
           if (!MotionSettings.Mine(MotionSettings.BathUndress)) {
