@@ -205,9 +205,9 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         var pos = transform.position;
         var goal = path[path.Count-1];
         var to = new Vector2(goal.x-pos.x, goal.z-pos.z);
-        float dist = to.magnitude;
-        // No progress for half a second means something is holding it; sleep here.
-        if (dist < bestDist - .05f) { bestDist = dist; bestT = approachT; }
+        float dist = to.magnitude, wd = new Vector2(path[wp].x-pos.x, path[wp].z-pos.z).magnitude;
+        // No progress toward the next waypoint for half a second means something is holding it; sleep here.
+        if (wd < bestDist - .05f) { bestDist = wd; bestT = approachT; }
         // Finishes on arrival within 0.15 m, after 6 s overall, or after 0.5 s without progress.
         if (dist < .15f || approachT > MaxStart || approachT - bestT > .5f)
         {
@@ -221,7 +221,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         {
             var n = new Vector2(path[wp].x-pos.x, path[wp].z-pos.z);
             if (n.magnitude >= BlendOut) break;
-            wp++;
+            wp++; bestDist = float.MaxValue;
         }
         var dir = path[wp] - pos; dir.y = 0;
         moveDir = dir.sqrMagnitude > 1e-6f ? dir.normalized : Vector3.zero;
