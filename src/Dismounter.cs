@@ -220,8 +220,8 @@ namespace MissingAnimations {
             fwd.y = 0;
             var across = fwd.sqrMagnitude > 1e-6f ? Vector3.Dot(fwd.normalized, transform.right) : 0f;
             // |dot| > 0.17 means the camera looks at least about 10° off the body's forward axis,
-            // so it counts as a side view.
-            if (Mathf.Abs(across) > 0.17f) return across > 0 ? 1f : -1f;
+            // so it counts as a side view: looking toward the right means standing on the left.
+            if (Mathf.Abs(across) > 0.17f) return across > 0 ? -1f : 1f;
             var side = Vector3.Dot(cam.position - transform.position, transform.right);
             // When viewed nearly along the body, the right side needs the camera at least 0.6 m to
             // the right; anything else picks the left.
