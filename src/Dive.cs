@@ -211,11 +211,11 @@ internal sealed class Diver : MonoBehaviour {
 
         if (Mine) {
             // Re-arms only on the ground or swimming, so one jump gives at most one dive.
-            if (phase == Phase.None && (player.IsOnGround() || player.IsSwimming())) armed = true;
+            if (phase == Phase.None && (player.IsOnGround() || player.IsSwimming())) { armed = true; launchY = transform.position.y; }
             // Catches a jump that left the ground without the step, within 0.35 s of it.
             if (can && armed && phase == Phase.None && !player.IsOnGround() && !player.InWater() && Time.time - lastJump < 0.35f) {
                 Vector3 trajectory = Velocity();
-                float impact = FacesTrajectory(trajectory) ? PredictWater(transform.position, trajectory, transform.position.y) : -1f;
+                float impact = FacesTrajectory(trajectory) ? PredictWater(transform.position, trajectory, launchY) : -1f;
                 if (impact > 0 && Begin(Phase.Air, impact)) Announce();
             }
         } else if (Net.Zdo(player) is ZDO z) {
@@ -293,9 +293,9 @@ internal sealed class Diver : MonoBehaviour {
         // When the body is not ready or cannot be claimed, nothing changes and the caller treats
         // the dive as not started.
         if (!body.Ready || !body.Claim(this)) return false;
-        // Coming from Step keeps the launch height taken when the step began, so MinHeight is
-        // measured from the ground the jump left.
-        if (phase != Phase.Step) launchY = transform.position.y;
+        // Only the step takes the launch height; the air phase keeps it (from the step, or from the
+        // ground last stood on), so MinHeight is measured from the ground the jump left.
+        if (p == Phase.Step) launchY = transform.position.y;
         phase = p;
         t = tw = 0;
         armed = false;
