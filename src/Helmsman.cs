@@ -303,7 +303,7 @@ namespace MissingAnimations {
     private void HoldWeight(float dt, Transform ap) {
       bool on = false;
       try {
-        if (MotionSettings.HelmEnabled.Value && ap && !player.IsDead()
+        if ((Net.IsLocal(player) ? MotionSettings.Mine(MotionSettings.HelmEnabled) : MotionSettings.HelmEnabled.Value) && ap && !player.IsDead()
           && (!Playing || !sitting || Seated)) {
           if (ap != holdAttach || hold == null) {
             ShipControlls c = HelmClips.ControlsFor(ap);

@@ -115,8 +115,8 @@ public class Ship : MonoBehaviour {
     public void UpdateRudder(float dt, bool haveControllingPlayer) {
         if (!m_rudderObject) return;
         Quaternion q = Quaternion.Euler(0f, m_rudderRotationMax * -m_rudderValue, 0f);
+        m_rudderPaddleTimer += dt;
         if (haveControllingPlayer && (m_speed == Speed.Slow || m_speed == Speed.Back)) {
-            m_rudderPaddleTimer += dt;
             float sway = m_speed == Speed.Slow ? Mathf.Sin(m_rudderPaddleTimer * 6f) * 20f : Mathf.Sin(m_rudderPaddleTimer * -3f) * 40f;
             q *= Quaternion.Euler(0f, sway, 0f);
         }
