@@ -52,7 +52,7 @@ namespace MissingAnimations
 
         private bool Bones()
         {
-            // Once hips is set, later calls return true without looking the bones up again.
+            // Once every bone was found, later calls return true without looking the bones up again.
             if (hips) return true;
             Animator a = player.GetComponentInChildren<Animator>();
             if (!a || !a.isHuman) return false;
@@ -68,7 +68,9 @@ namespace MissingAnimations
             midL = a.GetBoneTransform(HumanBodyBones.LeftMiddleProximal); midR = a.GetBoneTransform(HumanBodyBones.RightMiddleProximal);
             if (!midL) midL = handL;
             if (!midR) midR = handR;
-            return handL && handR && hips && spine && spine1 && neck && upL && upR && armL && armR;
+            if (handL && handR && hips && spine && spine1 && neck && upL && upR && armL && armR) return true;
+            hips = null;
+            return false;
         }
 
         private void Build(LineRenderer vanilla)

@@ -157,5 +157,6 @@ namespace UnityEngine {
         public void SetPositions(Vector3[] positions) {
             for (int i = 0; i < positions.Length && i < points.Length; i++) points[i] = positions[i];
         }
+        public Vector3 GetPosition(int index) => points[index];
     }
 }
