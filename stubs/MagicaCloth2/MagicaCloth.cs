@@ -7,7 +7,9 @@ namespace MagicaCloth2 {
     public class MagicaCloth : MonoBehaviour {
         public ClothSerializeData SerializeData { get; } = new ClothSerializeData();
         public void SetParameterChange() { }
-        public void ResetCloth(bool keepPose) { }
+        // Stand-in only: how many times the simulation was started again from the current pose.
+        public int m_resets;
+        public void ResetCloth(bool keepPose) => m_resets++;
     }
 
     public class ClothSerializeData {
