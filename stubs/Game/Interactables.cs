@@ -93,7 +93,7 @@ public class ShipControlls : MonoBehaviour, IDoodadController {
 }
 
 public class Ship : MonoBehaviour {
-    public enum Speed { Stop, Back, Slow, Half, Full }
+    public enum Speed { Back = 1, Slow }
     public Transform m_rudderObject;
     public float m_rudderRotationMax = 30f;
     float m_rudderValue, m_rudderPaddleTimer;

@@ -54,7 +54,7 @@ public class ZoneSystem : MonoBehaviour {
     }
 }
 
-public enum LiquidType { Water, Tar, All }
+public enum LiquidType { All = 2 }
 
 public static class Floating {
     // A flat sea without waves.

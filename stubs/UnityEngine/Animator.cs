@@ -15,7 +15,7 @@ namespace UnityEngine {
         RightLittleProximal, RightLittleIntermediate, RightLittleDistal, UpperChest, LastBone
     }
 
-    public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1 }
+    public enum AnimatorUpdateMode { AnimatePhysics = 1 }
 
     public struct AnimatorStateInfo {
         public int shortNameHash { get; internal set; }
@@ -81,6 +81,5 @@ namespace UnityEngine {
             state = new AnimatorStateInfo { shortNameHash = shortNameHash, loop = loop };
             transitionEnd = float.NegativeInfinity;
         }
-        public void SetState(string name, bool loop) => SetState(StringToHash(name), loop);
     }
 }

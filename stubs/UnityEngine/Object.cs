@@ -26,7 +26,6 @@ namespace UnityEngine {
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => id;
-        public override string ToString() => name;
 
         public static T Instantiate<T>(T original) where T : Object {
             var copy = (T)original.MemberwiseClone();

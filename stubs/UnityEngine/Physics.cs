@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 
 namespace UnityEngine {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     [Flags]
     public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeAll = 126 }
@@ -12,7 +12,6 @@ namespace UnityEngine {
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public struct LayerMask {

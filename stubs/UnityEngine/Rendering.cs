@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.Rendering {
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum ShadowCastingMode { On = 1 }
 }
 
 namespace UnityEngine {
     public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0 }
-    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum FilterMode { Bilinear = 1 }
     public enum TextureWrapMode { Repeat = 0 }
-    public enum LineTextureMode { Stretch = 0 }
+    public enum LineTextureMode { }
 
     public struct BoneWeight {
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
