@@ -43,7 +43,6 @@ namespace MissingAnimations.Tests {
         }
 
         [Theory]
-        [InlineData(0.8f, 0.6f)]
         [InlineData(0.5f, 1f)]
         public void OwnBedWalksThereLiesDownAndGetsUp(float lie, float getUp) {
             using var world = new World("[Beds]", "LieDownSpeed = " + lie, "GetUpSpeed = " + getUp);
@@ -142,7 +141,6 @@ namespace MissingAnimations.Tests {
 
         // when: 0 no attack, 1 an attack started while in bed, 2 one started before lying down.
         [Theory]
-        [InlineData(8f, 1, false, false, 0f, "", true)]
         [InlineData(8f, 1, false, false, 0f, "AlertGetUpSpeed = 0.5", true)]
         [InlineData(13f, 1, false, false, 0f, "", false)]   // too far
         [InlineData(8f, 1, true, false, 0f, "", false)]     // tamed

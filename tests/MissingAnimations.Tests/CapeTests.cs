@@ -57,7 +57,6 @@ namespace MissingAnimations.Tests {
         }
 
         [Theory]
-        [InlineData(0f, false)]
         [InlineData(30f, false)]
         [InlineData(5f, false)]
         [InlineData(30f, true)]

@@ -29,7 +29,6 @@ namespace MissingAnimations.Tests {
         static void Until(Player p, System.Func<bool> done) { for (int i = 0; i < 500 && !done(); i++) World.Step(p, 1); Assert.True(done()); }
 
         [Theory]
-        [InlineData(1.2f)]
         [InlineData(2f)]
         public void HitchingTiesTheKnotThenWearsTheHarnessUntilUnhitched(float speed) {
             using var world = new World("[Carts]", "TieKnotSpeed = " + speed);

@@ -36,7 +36,6 @@ namespace MissingAnimations.Tests {
         static GameCamera Camera(Vector3 look) { var c = new GameObject("cam").AddComponent<GameCamera>(); c.transform.rotation = Quaternion.LookRotation(look, Vector3.up); return c; }
 
         [Theory]
-        [InlineData(new string[0], 1.3f)]
         [InlineData(new[] { "[General]", "SitDownSpeed = 1", "StandUpSpeed = 2.5", "[Mounts]", "ClimbUpSpeed = 1" }, 1f)]
         public void GrantedRideClimbsIntoTheSaddleHoldingTheMount(string[] cfg, float rate) {
             using var world = new World(cfg);

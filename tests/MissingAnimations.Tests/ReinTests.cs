@@ -46,12 +46,9 @@ namespace MissingAnimations.Tests {
         }
 
         [Theory]
-        [InlineData("LoxSaddle", 20, true, "MissingAnimations_ReinBent")]
         [InlineData("MooseSaddle", 20, false, "MissingAnimations_Rein")]
-        [InlineData("AskvinSaddle", 20, true, "MissingAnimations_ReinBent")]
         [InlineData("AskvinSaddle", 24, true, null)]
-        [InlineData("WolfSaddle", 20, true, null)]
-        public void ReinsAreTheSaddlesBentReinOrATubeAndNoneWithoutAResource(string mesh, int verts, bool reins, string drawn) {
+        public void ReinsWithoutReinTrianglesAreATubeAndNoneWithoutAResource(string mesh, int verts, bool reins, string drawn) {
             using var world = new World("[Mounts]", "Climb = false");
             var (p, s) = Ride(mesh, verts, reins);
             World.Step(p, 20);

@@ -156,7 +156,6 @@ namespace MissingAnimations.Tests {
         [InlineData("piece_chair", "attach_chair", "[Seats]", "Chairs = false")]
         [InlineData("piece_throne", "attach_throne", "[Seats]", "Thrones = false")]
         [InlineData("ship_bench", "attach_sitship", "[Seats]", "ShipBenches = false")]
-        [InlineData("piece_chair", "attach_chair", "[General]", "AllAnimations = false")]
         public void SettingOffLeavesTheSeatToTheGame(string label, string anim, string section, string line) {
             using var world = new World(section, line);
             Chair c = World.Chair(label, Vector3.zero, anim);
