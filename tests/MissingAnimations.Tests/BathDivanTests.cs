@@ -2,12 +2,10 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static MissingAnimations.Tests.SitterProbe;
 
 namespace MissingAnimations.Tests {
     public class BathDivanTests {
-        static object F(Sitter s, string n) => typeof(Sitter).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s);
-        static float T(Sitter s) => (float)F(s, "t");
-        static float Rate(Player p) { Sitter s = p.GetComponent<Sitter>(); float a = T(s); World.Step(p, 1); return (T(s) - a) / 0.02f; }
         static readonly int[] Items = { 11, 12, 13, 14, 15, 16, 17, 18 };
 
         // A tub piece at the origin facing +z: a floor plate, and its back wall behind the seat reaching `rim` up; the attach point 0.1 up.

@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static MissingAnimations.Tests.SitterProbe;
 
 namespace MissingAnimations.Tests {
     public class SeatTests {
-        static object F(Sitter s, string n) => typeof(Sitter).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(s);
-        static float T(Sitter s) => (float)F(s, "t");
-        static float Rate(Player p) { Sitter s = p.GetComponent<Sitter>(); float a = T(s); World.Step(p, 1); return (T(s) - a) / 0.02f; }
         static void Seat(Player p, int frames = 150) { for (int i = 0; i < frames && !p.IsAttached(); i++) World.Step(p, 1); }
         static bool Claimed(Sitter s) { var l = new List<object>(); Body.CopyOwners(l); return l.Contains(s); }
 

@@ -72,4 +72,11 @@ namespace MissingAnimations.Tests {
             try { Directory.Delete(ConfigDir, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>Sitter's private clip state, read by the seat and bath tests.</summary>
+    internal static class SitterProbe {
+        internal static object F(Sitter s, string n) => typeof(Sitter).GetField(n, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(s);
+        internal static float T(Sitter s) => (float)F(s, "t");
+        internal static float Rate(Player p) { Sitter s = p.GetComponent<Sitter>(); float a = T(s); World.Step(p, 1); return (T(s) - a) / 0.02f; }
+    }
 }
