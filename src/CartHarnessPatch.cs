@@ -14,15 +14,23 @@ namespace MissingAnimations {
         static void Postfix(Vagon __instance) {
             try {
                 // Runs after the game's own LateUpdate, only for the cart the local player pulls.
-                if (!CartGeometry.Mine(__instance)) return;
+                if (!CartGeometry.Mine(__instance)) { Mark(__instance); return; }
                 CartHarness harness = Player.m_localPlayer.GetComponent<CartHarness>();
                 LineRenderer line = fLine(__instance);
                 // The rope is switched off only when Draw reports it drew. Any exception is logged
                 // here and not passed on.
                 if (harness && line && harness.Draw(__instance, line, MotionSettings.CartTie.Value)) line.enabled = false;
+                else Mark(__instance);
             } catch (Exception e) {
                 Debug.LogWarning("[MissingAnimations] Cart harness failed, keeping the game's rope: " + e.Message);
             }
+        }
+
+        // A cart the local player pulls without the harness drawn is still recorded, so others see it (Net.Publish).
+        static void Mark(Vagon v) {
+            Player p = Player.m_localPlayer;
+            CartHarness h = p && CartGeometry.IsCart(v) && v.IsAttached(p) ? p.GetComponent<CartHarness>() : null;
+            if (h) h.MarkPulling(v);
         }
     }
 }

@@ -1,4 +1,3 @@
-using HarmonyLib;
 using UnityEngine;
 
 namespace MissingAnimations {
@@ -10,10 +9,6 @@ namespace MissingAnimations {
         // Objects are named by the ZDO id of their network view; an empty id finds nothing.
         const string KHelm = "renritix.missinganimations.helm", KRide = "renritix.missinganimations.ride",
             KCart = "renritix.missinganimations.cart";
-
-        // The cart the local player was last seen pulling, from the cart's own LateUpdate.
-        internal static Vagon pulled;
-        internal static int pulledFrame = -10;
 
         internal static bool IsLocal(Player p) { return p && p == Player.m_localPlayer; }
 
@@ -37,7 +32,8 @@ namespace MissingAnimations {
             Character mount = ap ? ap.GetComponentInParent<Character>() : null;
             Sadle saddle = mount ? mount.GetComponentInChildren<Sadle>() : null;
             if (saddle && saddle.m_attachPoint != ap) saddle = null;
-            Vagon cart = pulled && Time.frameCount - pulledFrame <= 1 && pulled.IsAttached(p) ? pulled : null;
+            CartHarness harness = p.GetComponent<CartHarness>();
+            Vagon cart = harness && harness.Pulling ? harness.PulledCart : null;
             Put(z, KHelm, helm);
             Put(z, KRide, saddle);
             Put(z, KCart, cart);
@@ -69,15 +65,6 @@ namespace MissingAnimations {
             Vagon v = Find<Vagon>(p, KCart);
             pulling = v && Zdo(p).GetBool(KTie);
             return v;
-        }
-    }
-
-    // Notes the cart the local player pulls, for Net.Publish.
-    [HarmonyPatch(typeof(Vagon), "LateUpdate")]
-    internal static class NetCartPatch {
-        static void Postfix(Vagon __instance) {
-            Player lp = Player.m_localPlayer;
-            if (lp && __instance.IsAttached(lp)) { Net.pulled = __instance; Net.pulledFrame = Time.frameCount; }
         }
     }
 }

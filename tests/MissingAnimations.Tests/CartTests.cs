@@ -85,12 +85,14 @@ namespace MissingAnimations.Tests {
             Assert.Equal(!local, GameRope(cart).enabled);
             Assert.Equal(remote, Shown(r));
             if (local) Assert.Equal(!knot && cfg.Contains("TieKnot"), Tie(p) < 0f);
+            // Every cart pulled is published, whatever the sender's own settings; the viewer's Harness decides.
+            Assert.Equal(name != "Wagon", Net.Cart(r, out _) == cart);
             if (!remote) return;
             Assert.Equal(knot, Tie(r) >= 0f);
             Assert.Equal(knot ? 2 : 38, Trace(r, "L").positionCount);
             Near(cart.m_lineAttachPoints1.position, knot ? Trace(r, "L").GetPosition(0) : Last(Trace(r, "L")));
             cart.AttachTo(null);
-            World.Step(p, 15);
+            World.Step(p, 30);
             Assert.False(Shown(r));
         }
 
@@ -100,12 +102,14 @@ namespace MissingAnimations.Tests {
         [InlineData(null, false)]
         public void WithoutABoneOrAShaftTheGamesRopeStays(string bone, bool drawn) {
             using var world = new World("[Carts]", "TieKnot = false");
-            Player p = World.Spawn(Vector3.zero, Vector3.forward);
+            Player p = World.Spawn(Vector3.zero, Vector3.forward), r = Player.SpawnRemote(p);
             Vagon cart = Cart("Cart");
             if (bone != null) Object.Destroy(World.Bone(p, bone).gameObject); else cart.m_lineAttachPoints1 = null;
             cart.AttachTo(p);
             World.Step(p, 2);
             Assert.Equal(drawn, Shown(p));
+            // The puller's harness not drawn, the cart is still published: another client's copy, with every bone, wears it.
+            Assert.Equal(bone != null, Shown(r));
             if (bone != null) Assert.Equal(!drawn, GameRope(cart).enabled);
         }
     }
