@@ -12,10 +12,13 @@ namespace MissingAnimations {
         static readonly List<object> owners = new List<object>();
         static readonly HashSet<Animator> posed = new HashSet<Animator>();
 
+        // A failure part-way takes off what was already added and goes on to the plug-in's fallback.
         internal static void Init(Harmony harmony) {
             on = true;
-            harmony.PatchAll(typeof(MotionModule).Assembly);
-            foreach (Player p in Player.GetAllPlayers()) Equip(p);
+            try {
+                harmony.PatchAll(typeof(MotionModule).Assembly);
+                foreach (Player p in Player.GetAllPlayers()) Equip(p);
+            } catch { Shutdown(); throw; }
         }
 
         internal static void Shutdown() {

@@ -23,5 +23,25 @@ namespace MissingAnimations.Tests {
                 && p.GetComponent<RiderHands>() && p.GetComponent<Helmsman>() && p.GetComponent<ShipBoarder>() && p.GetComponent<CartHarness>()
                 && p.GetComponent<Diver>() && p.GetComponent<PoseStream>());
         }
+
+        static bool Equipped(Player p) => p.GetComponents<Component>().Any(c => c.GetType().Assembly == typeof(MotionSettings).Assembly);
+        static void Throw() => throw new System.MissingFieldException("Character", "m_moveDir");
+
+        [Fact]
+        public void InitFailingWhileEquippingAPlayerLeavesNothingOfThePlugin() {
+            using var world = new World();
+            Player p = World.Spawn(new Vector3(-1.3f, 0f, 0f), Vector3.right);
+            Object.Destroy(world.Plugin);
+            var fail = new Harmony("tests.initfails");
+            fail.Patch(AccessTools.Constructor(typeof(Helmsman)), new HarmonyMethod(typeof(PluginTests), nameof(Throw)));
+            try { world.Manager.AddComponent<MissingAnimationsPlugin>(); } finally { fail.UnpatchAll(fail.Id); }
+            Assert.False(Equipped(p));
+            Assert.False(Equipped(World.Spawn(new Vector3(3f, 0f, 0f), Vector3.forward)));
+            Sadle s = MountTests.Mount("lox", Vector3.zero);
+            s.RPC_RequestRespons(0L, true);
+            World.Step(p, 40);
+            Assert.True(p.IsAttached());
+            Assert.Equal("LoxSaddle", s.GetComponent<SkinnedMeshRenderer>().sharedMesh.name);
+        }
     }
 }
