@@ -204,7 +204,7 @@ internal sealed class Diver : MonoBehaviour {
         return player.InWater() && player.IsSwimming() || (level > p.y && DeepWaterAt(p.x, p.z, out _));
     }
 
-    private bool CanDive => MotionSettings.Mine(MotionSettings.DiveEnabled) && !player.IsDead() && !player.IsAttached() && !player.IsDebugFlying();
+    private bool CanDive => (Net.IsLocal(player) ? MotionSettings.Mine(MotionSettings.DiveEnabled) : MotionSettings.DiveEnabled.Value) && !player.IsDead() && !player.IsAttached() && !player.IsDebugFlying();
 
     private void Think(float dt) {
         bool can = CanDive;

@@ -6,7 +6,9 @@ namespace UnityEngine {
         internal readonly List<Transform> kids = new List<Transform>();
         Transform up1;
         public Vector3 localPosition = Vector3.zero;
-        public Quaternion localRotation = Quaternion.identity;
+        Quaternion localRot = Quaternion.identity;
+        // Kept normalised on set, as Unity does.
+        public Quaternion localRotation { get => localRot; set => localRot = value.normalized; }
         public Vector3 localScale = Vector3.one;
 
         public Transform parent => up1;

@@ -74,8 +74,8 @@ namespace MissingAnimations.Tests {
             World.Step(p, 1);
             Assert.Equal(Mathf.Min(lift, 10f), read.lift, 1);
             Assert.Equal(80f, read.arm, 1);
-            Assert.Equal(written ? to : c0, clav.localRotation);
-            Assert.Equal(written ? to : a0, arm.localRotation);
+            Assert.True(Quaternion.Angle(written ? to : c0, clav.localRotation) < 0.01f);
+            Assert.True(Quaternion.Angle(written ? to : a0, arm.localRotation) < 0.01f);
         }
 
         [Theory]
