@@ -20,7 +20,7 @@ namespace MissingAnimations {
                 // The rope is switched off only when Draw reports it drew. Any exception is logged
                 // here and not passed on.
                 if (harness && line && harness.Draw(__instance, line, MotionSettings.CartTie.Value)) line.enabled = false;
-                else Mark(__instance);
+                else if (harness) harness.MarkPulling(__instance);
             } catch (Exception e) {
                 Debug.LogWarning("[MissingAnimations] Cart harness failed, keeping the game's rope: " + e.Message);
             }
