@@ -79,7 +79,8 @@ namespace MissingAnimations {
                     saved.Remove(c);
                 }
             }
-            if (saved.Count > 64) saved.Clear();
+            // Past 64 entries, those of cloths that are gone are dropped; still-anchored ones keep their originals.
+            if (saved.Count > 64) foreach (MagicaCloth c in new List<MagicaCloth>(saved.Keys)) if (!c) saved.Remove(c);
         }
 
         // Resets the cloth either way; true only when the body is not standing upright.

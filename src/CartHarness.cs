@@ -470,7 +470,14 @@ namespace MissingAnimations
             if (root && root.activeSelf && Time.time - shownAt > 0.2f) root.SetActive(false);
         }
 
-        private void OnDestroy() { if (root) Destroy(root); }
+        private void OnDestroy()
+        {
+            if (root) Destroy(root);
+            // The meshes, materials and copied textures were made here, so they go too.
+            foreach (UnityEngine.Object o in new UnityEngine.Object[] { beltMesh, strapMeshL, strapMeshR,
+                         beltMat ? beltMat.mainTexture : null, strapMat ? strapMat.mainTexture : null, beltMat, strapMat })
+                if (o) Destroy(o);
+        }
 
         // Starts the tie clip on the upper body; legs and hips stay with the game's animation.
         private void StartTie()

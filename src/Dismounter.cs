@@ -155,10 +155,12 @@ namespace MissingAnimations {
         // Starts the stand-up from a captured seated hip position (world).
         internal void Play(Vector3 seatedHip)
         {
-            // Play is refused when already active, when the hip is the NaN marker, when the body
-            // is not ready or when the claim fails. Any state PrepareClip set up is then dropped,
-            // and the mount's freeze is given back.
-            if (IsActive || float.IsNaN(seatedHip.x) || !body.Ready || !body.Claim(this)) {
+            // Play is refused when already active, leaving the running stand-up as it is. It is
+            // also refused when the hip is the NaN marker, when the body is not ready or when the
+            // claim fails; any state PrepareClip set up is then dropped, and the mount's freeze
+            // is given back.
+            if (IsActive) return;
+            if (float.IsNaN(seatedHip.x) || !body.Ready || !body.Claim(this)) {
                 groundReady = false;
                 clipReady = false;
                 if (freeze != null) {

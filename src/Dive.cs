@@ -302,7 +302,7 @@ internal sealed class Diver : MonoBehaviour {
         nextWaterProbe = WaterProbeInterval;
         if (p == Phase.Air) {
             float full = Poses.Leap[Poses.Leap.Length - 1][0];
-            clip0 = Time.time - lastJump < 0.35f || flight > 0.9f ? AbortDuration : 0.30f;
+            clip0 = Mine && Time.time - lastJump < 0.35f || flight > 0.9f ? AbortDuration : 0.30f;
             // Plays the rest of the clip within 85% of the predicted flight, never slower than
             // normal. For example, a clip ending at 1.2 with clip0 0.15 and a 0.9 s flight gives
             // 1.05 / 0.765 ≈ 1.37.

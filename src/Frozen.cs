@@ -85,7 +85,7 @@ namespace MissingAnimations {
             returned = true;
             if (--o.uses > 0) return;
             Restore(o);
-            if (mount) originals.Remove(mount);
+            originals.Remove(mount);
         }
 
         static void Restore(Original o) {

@@ -556,7 +556,12 @@ namespace MissingAnimations {
       holdClaimed = false;
     }
 
-    private void OnDisable() { Finish(); }
+    private void OnDisable() {
+      Finish();
+      // A hold without a clip keeps its own claim and, for the local player, the adopted rudder.
+      if (holdClaimed) { body.GiveBack(); body.Unclaim(this); holdClaimed = false; }
+      if (Net.IsLocal(player) && HelmRudder.ship) HelmRudder.Release();
+    }
 
     private void Pose() {
       if (!body.Ready || !attach) return;

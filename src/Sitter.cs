@@ -432,7 +432,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         if (planTech == Tech.Side)
         {
             arrive = planTight ? TightSide(side) : SideFeet(side);
-            far = -side;
+            far = Mathf.Sign(arrive.x);
             pre = new(arrive.x + 0.6f * Mathf.Sign(arrive.x), 0, arrive.z);
             return;
         }

@@ -117,6 +117,7 @@ namespace MissingAnimations.Tests {
                 Assert.True(d.DismountCamera(out Vector3 target));
                 Assert.True((cam.transform.position + cam.transform.forward * cam.m_distance - target).magnitude < 1e-3f);
                 Assert.Equal(0.2f, mount.GetComponentInChildren<Animator>().speed, 3);
+                if (frames == 20) d.Play(d.HipNow());
                 World.Step(p, 1);
             }
             Assert.True(flying > 10 && frames < 200);
