@@ -94,7 +94,7 @@ namespace MissingAnimations {
 
     static bool Prefix(Bed __instance, Humanoid human, bool repeat, out Vector3 __state) {
       Player lp = Player.m_localPlayer;
-      bool mine = lp && !lp.IsAttached() && human == (Humanoid)lp;
+      bool mine = lp && !lp.IsAttached() && human == lp;
       // An x of NaN marks a call that is not the local player's, or one already taken over by the
       // approach; the Postfix skips it.
       __state = mine ? lp.transform.position : new Vector3(float.NaN, 0, 0);

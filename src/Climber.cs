@@ -55,7 +55,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
         foreach (RaycastHit h in Physics.RaycastAll(point, Vector3.down, 8f, mask, QueryTriggerInteraction.Ignore))
         {
             Transform t = h.collider.transform;
-            if (t.IsChildOf(transform) || ((bool) (UnityEngine.Object) mount && t.IsChildOf(mount.transform)))
+            if (t.IsChildOf(transform) || (mount && t.IsChildOf(mount.transform)))
                 continue;
             if (h.distance < best)
             {
@@ -77,7 +77,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
     {
         snapshot.Clear();
         snapshotTime = Time.time;
-        if (!body.Ready || (UnityEngine.Object) body.hips == (UnityEngine.Object) null)
+        if (!body.Ready || body.hips == null)
             return;
         foreach (Transform t in body.hips.GetComponentsInChildren<Transform>(true))
             snapshot[t] = t.localRotation;
@@ -110,8 +110,8 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
         p0 = transform.InverseTransformPoint(pre);
         s = p0.x < 0f ? -1f : 1f;
         clip = MountClip.For(s, prefix + "Climb");
-        clipBones = clip != null && (UnityEngine.Object) body.hips != (UnityEngine.Object) null ? clip.Bind(body.hips) : (Transform[]) null;
-        climbBase = clipBones != null ? new PoseBase(clipBones) : (PoseBase) null;
+        clipBones = clip != null && body.hips != null ? clip.Bind(body.hips) : null;
+        climbBase = clipBones != null ? new PoseBase(clipBones) : null;
         // The body is claimed only when binding worked. If either step fails, clip is cleared so
         // the game's own behaviour stays.
         if (clipBones == null || !body.Claim(this))
@@ -176,7 +176,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
         t = t0;
         this.turnStart = 0f;
         this.turnTime = 0.25f;
-        if (this.snapshot.Count > 0 && (UnityEngine.Object) body.hips != (UnityEngine.Object) null)
+        if (this.snapshot.Count > 0 && body.hips != null)
         {
             int hipsIndex = System.Array.IndexOf(clipBones, body.hips);
             if (hipsIndex >= 0)
@@ -205,7 +205,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
             t += deltaT * Mathf.Max(0.1f, MotionSettings.ClimbSpeed.Value) * MotionSettings.ClimbRate(true);
         // The clip ends on time, on detach, on a change of attach point or on death. Finish also
         // releases the mount and the body.
-        if (t >= Duration || !player.IsAttached() || player.GetAttachPoint() != (UnityEngine.Object) attach || player.IsDead())
+        if (t >= Duration || !player.IsAttached() || player.GetAttachPoint() != attach || player.IsDead())
         {
             Finish();
             return;
@@ -247,7 +247,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
         Finish();
     }
 
-    private Vector3 L(Transform b) => (UnityEngine.Object) b ? transform.InverseTransformPoint(b.position) : Vector3.zero;
+    private Vector3 L(Transform b) => b ? transform.InverseTransformPoint(b.position) : Vector3.zero;
 
     internal Vector3 OffsetCamera()
     {
@@ -276,7 +276,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
         if (seated && (t - t0) < 0.2f)
         {
             foreach (Transform b in clipBones)
-                if ((UnityEngine.Object) b && snapshot.TryGetValue(b, out Quaternion r))
+                if (b && snapshot.TryGetValue(b, out Quaternion r))
                     b.localRotation = r;
             body.hips.rotation = snapshotHips;
         }
@@ -307,7 +307,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
             Quaternion q = turnWorld * Quaternion.Slerp(clip.Rotations[i0, i], clip.Rotations[i1, i], frac);
             b.rotation = Quaternion.Slerp(b.rotation, q, wAct);
         }
-        if ((UnityEngine.Object) body.hips)
+        if (body.hips)
             v.position += (transform.TransformPoint(hips) - body.hips.position) * sit;
         body.RecordWritten();
         if (climbBase != null)

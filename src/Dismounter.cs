@@ -31,9 +31,6 @@ namespace MissingAnimations {
         private const float Crouch = 0.30f;
         private const float Standing = 0.65f;
         private const float Finish0 = 0.95f;
-        public Dismounter()
-        {
-        }
 
         private Player player;
         private Body body;

@@ -12,7 +12,7 @@ internal static class HelmTakePatch {
     /// <summary>The player's starting position and rotation, read in the prefix.</summary>
     private static void Prefix(out Vector3 __state) {
         Player me = Player.m_localPlayer;
-        bool me2 = !!me && !me.IsAttached();
+        bool me2 = me && !me.IsAttached();
         // A NaN x marks a missing or already attached local player, and the postfix then skips.
         // The rotation goes to a static because __state holds only the position.
         __state = me2 ? me.transform.position : new Vector3(float.NaN, 0, 0);

@@ -33,22 +33,22 @@ internal static class LeaveSaddlePatch
 
     private static void PrefixInner(Player __instance, ref Vector3 __state)
     {
-        if ((UnityEngine.Object) __instance != (UnityEngine.Object) Player.m_localPlayer || !__instance.IsAttached())
+        if (__instance != Player.m_localPlayer || !__instance.IsAttached())
             return;
         Transform attach = __instance.GetAttachPoint();
         Character mount = attach ? attach.GetComponentInParent<Character>() : null;
         Sadle sadle = mount ? mount.GetComponentInChildren<Sadle>() : null;
-        if ((bool) sadle && (UnityEngine.Object) sadle.m_attachPoint == (UnityEngine.Object) attach)
+        if (sadle && sadle.m_attachPoint == attach)
             leavingMount = mount;   // any saddle detach, so an off-clip one, too
         if (!MotionSettings.Mine(MotionSettings.DismountEnabled))
             return;
         attach = __instance.GetAttachPoint();
         mount = attach ? attach.GetComponentInParent<Character>() : null;
         sadle = mount ? mount.GetComponentInChildren<Sadle>() : null;
-        if (!(bool) sadle || (UnityEngine.Object) sadle.m_attachPoint != (UnityEngine.Object) attach)
+        if (!sadle || sadle.m_attachPoint != attach)
             return;
         Dismounter dismounter = __instance.GetComponent<Dismounter>();
-        if ((bool) dismounter)
+        if (dismounter)
         {
             __state = dismounter.HipNow();
             dismounter.Snapshot();
@@ -86,13 +86,13 @@ internal static class LeaveSaddlePatch
         }
         Climber climber = __instance.GetComponent<Climber>();
         // Climb and hand animations are stopped first, so only the dismount drives the rider.
-        if ((bool) climber)
+        if (climber)
             climber.Stop();
         RiderHands hands = __instance.GetComponent<RiderHands>();
-        if ((bool) hands)
+        if (hands)
             hands.Stop();
         Dismounter dismounter = __instance.GetComponent<Dismounter>();
-        if ((bool) dismounter)
+        if (dismounter)
             dismounter.Play(__state);
         leavingMount = null;
     }

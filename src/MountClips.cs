@@ -10,13 +10,13 @@ internal static class MountClips
     {
         // Only these name prefixes have clips; any other mount, or a destroyed one, gets null and
         // nothing plays.
-        if (!(bool) (UnityEngine.Object) b)
-            return (string) null;
+        if (!b)
+            return null;
         string lower = b.name.ToLowerInvariant();
         if (lower.StartsWith("lox"))
             return "Lox";
         if (lower.StartsWith("moose"))
             return "Moose";
-        return lower.StartsWith("asksvin") || lower.StartsWith("askvin") ? "Askvin" : (string) null;
+        return lower.StartsWith("asksvin") || lower.StartsWith("askvin") ? "Askvin" : null;
     }
 }

@@ -33,7 +33,7 @@ internal sealed class ShipBoarder : MonoBehaviour, IPreCloth {
 
     /// <summary>Before the ladder moves the player: whether it is in the water, and where.</summary>
     internal void Note() {
-        wet = !Active && !player.IsAttached() && (player.InWater() || player.IsSwimming()) && body.Ready && (bool) body.hips;
+        wet = !Active && !player.IsAttached() && (player.InWater() || player.IsSwimming()) && body.Ready && body.hips;
         prePos = transform.position;
         preHips = wet ? body.hips.position : Vector3.zero;
     }
