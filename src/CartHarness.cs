@@ -198,7 +198,7 @@ namespace MissingAnimations
         private static readonly Vector3 Spine1Piv = new Vector3(0, 1.379f, -0.031f);
         private static readonly Vector3 Spine2Piv = new Vector3(0, 1.529f, -0.046f);
         private static readonly Vector3 SpineUp = (Spine1Piv - SpinePiv).normalized;
-        private static readonly Vector3 SpineFw = Vector3.Cross(Vector3.right, (Spine1Piv - SpinePiv).normalized);
+        private static readonly Vector3 SpineFw = Vector3.Cross(Vector3.right, SpineUp);
 
         /// <summary>
         /// Moves a rest-pose point onto the posed spine. Its offset is split along the rest spine's

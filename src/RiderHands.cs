@@ -291,9 +291,9 @@ namespace MissingAnimations
       // The rings are appended left end first, then the connector, then the right end; the last
       // run is read backwards here so each run goes the way its reference trail does.
       for (int i = 0; i < Rings; i++) created[l].Add(centers[i]);
-      // 11 is Parts + 1. With Rings = 26 the right run is centers 37..62, read from 62 down.
-      for (int i = Rings * 2 + 11 - 1; i >= Rings + 11; i--) created[o].Add(centers[i]);
-      for (int i = Rings; i < Rings + 11; i++) created[2].Add(centers[i]);
+      // With Rings = 26 the right run is centers 37..62, read from 62 down.
+      for (int i = Rings * 2 + Parts; i >= Rings + Parts + 1; i--) created[o].Add(centers[i]);
+      for (int i = Rings; i < Rings + Parts + 1; i++) created[2].Add(centers[i]);
       // orig[2] runs from trail 0 to trail 1. When swapped, the left hand belongs to trail 1, so
       // the connector is turned to match.
       if (swap) created[2].Reverse();

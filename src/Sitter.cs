@@ -91,7 +91,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         return top > float.MinValue ? Mathf.Clamp(top - BathRim, 0, 0.3f) : 0; // reach is already in the clip, so count only what exceeds its face
     }
     private float End { get { float e = cut > 0 ? cut : clip.End; return exitT >= 0 ? Mathf.Min(e, exitT) : e; } }
-    private float Out => exitT >= 0 ? 0.2f : 0.3f; // unseating onto a walk start blends faster
+    private float Out => exitT >= 0 ? WalkBlend : BlendOut; // unseating onto a walk start blends faster
     private float Duration => End + Out;
 
     private Player player;
@@ -486,7 +486,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         Vector3 pos = transform.position, goal = path[path.Count - 1];
         float d = new Vector2(goal.x - pos.x, goal.z - pos.z).magnitude;
         if (d < bestDist - 0.05f) { bestDist = d; bestT = approachT; }
-        if (d < (IsBath || IsDivan ? 0.2f : 0.45f)) { approachChair = null; moveDir = Vector3.zero; player.SetMoveDir(Vector3.zero); Bypass = true; planned = true; try { c.Interact(player, false, false); } finally { Bypass = false; planned = false; } return; }
+        if (d < (IsBath || IsDivan ? 0.2f : ArriveTolerance)) { approachChair = null; moveDir = Vector3.zero; player.SetMoveDir(Vector3.zero); Bypass = true; planned = true; try { c.Interact(player, false, false); } finally { Bypass = false; planned = false; } return; }
         // No route, too long, or no progress: sit from where the player stands with the front clip in place.
         if (noRoute || approachT > 2.5f || approachT - bestT > 0.3f)
         {
@@ -507,7 +507,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         Chair chair = SeatClips.ChairFor(ap);
         Quaternion inv = Quaternion.Inverse(ap.rotation);
         p0 = inv * (pre - ap.position);
-        if (new Vector2(p0.x, p0.z).magnitude > 6) return; // too far from the seat to blend from
+        if (new Vector2(p0.x, p0.z).magnitude > MaxStart) return; // too far from the seat to blend from
 
         if (!planned && chair) Plan(chair, pre); // the approach already chose it for this seat
         if (planTech == Tech.None)

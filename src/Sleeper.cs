@@ -209,7 +209,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         // No progress toward the next waypoint for half a second means something is holding it; sleep here.
         if (wd < bestDist - .05f) { bestDist = wd; bestT = approachT; }
         // Finishes on arrival within 0.15 m, after 6 s overall, or after 0.5 s without progress.
-        if (dist < .15f || approachT > MaxStart || approachT - bestT > .5f)
+        if (dist < .15f || approachT > 6f || approachT - bestT > .5f)
         {
             approachBed = null; moveDir = Vector3.zero;
             player.SetMoveDir(Vector3.zero);
@@ -220,7 +220,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         while (wp < path.Count-1)
         {
             var n = new Vector2(path[wp].x-pos.x, path[wp].z-pos.z);
-            if (n.magnitude >= BlendOut) break;
+            if (n.magnitude >= .3f) break;
             wp++; bestDist = float.MaxValue;
         }
         var dir = path[wp] - pos; dir.y = 0;
@@ -377,7 +377,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         // Ends on whatever is under the end pose, within a small range of the clip's ground.
         if (Physics.Raycast(W(new(e0.x, clip.Ground + 1.2f, e0.z)), -ap.up, out var hit, 2f, Floor, QueryTriggerInteraction.Ignore))
             surface = Mathf.Clamp((Quaternion.Inverse(ap.rotation)*(hit.point - ap.position)).y,
-                clip.Ground - BlendOut, clip.Ground + BlendOut);
+                clip.Ground - .3f, clip.Ground + .3f);
         lift = surface - clip.Ground;
         endLocal = new Vector3(e0.x, surface, e0.z);
         lying = false;
