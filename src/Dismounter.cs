@@ -30,12 +30,12 @@ namespace MissingAnimations {
 
         private const float Crouch = 0.30f;
         private const float Standing = 0.65f;
-        private const float Finish0 = 0.95f;
+        private const float FinishTime = 0.95f;
 
         private Player player;
         private Body body;
         private float t = -1f;
-        private Vector3 before, o0;
+        private Vector3 seatedHip, o0;
         private bool measured;
         private readonly Vector3[] dirs = new Vector3[11];
         private readonly Dictionary<Transform, Quaternion> snapshot = new();
@@ -68,7 +68,7 @@ namespace MissingAnimations {
         private Quaternion[] clipBase, clipLast, airPose;
         private float[] hipsAboveFeet;
         private Character mountChar;
-        private readonly List<Collider> ignA = new(), ignB = new();
+        private readonly List<Collider> riderColliders = new(), mountColliders = new();
         private Frozen freeze;
         private static readonly int ClipTerrain =
             LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
@@ -166,7 +166,7 @@ namespace MissingAnimations {
                 }
                 return;
             }
-            this.before = seatedHip;
+            this.seatedHip = seatedHip;
             measured = false;
             t = 0;
             if (groundReady) {
@@ -246,7 +246,7 @@ namespace MissingAnimations {
                 NoFall();
             else
                 StepClip(dt);
-            if ((clipReady ? ClipDone : t >= Finish0) || player.IsAttached() || player.IsDead()) {
+            if ((clipReady ? ClipDone : t >= FinishTime) || player.IsAttached() || player.IsDead()) {
                 Finish();
                 return;
             }
@@ -300,20 +300,20 @@ namespace MissingAnimations {
                 if (!mountChar) return;
                 foreach (var c in player.GetComponentsInChildren<Collider>())
                     if (c && !c.isTrigger)
-                        ignA.Add(c);
+                        riderColliders.Add(c);
                 foreach (var c in mountChar.GetComponentsInChildren<Collider>())
                     if (c && !c.isTrigger)
-                        ignB.Add(c);
-                foreach (var a in ignA)
-                    foreach (var b in ignB)
+                        mountColliders.Add(c);
+                foreach (var a in riderColliders)
+                    foreach (var b in mountColliders)
                         Physics.IgnoreCollision(a, b, true);
             } else {
-                foreach (var a in ignA)
-                    foreach (var b in ignB)
+                foreach (var a in riderColliders)
+                    foreach (var b in mountColliders)
                         if (a && b)
                             Physics.IgnoreCollision(a, b, false);
-                ignA.Clear();
-                ignB.Clear();
+                riderColliders.Clear();
+                mountColliders.Clear();
             }
         }
 
@@ -324,16 +324,16 @@ namespace MissingAnimations {
             if (!mountChar) return;
             // The rebuilt lists hold every collider the earlier lists held, so IgnoreMount(false)
             // still restores each pair whose colliders still exist.
-            ignA.Clear();
-            ignB.Clear();
+            riderColliders.Clear();
+            mountColliders.Clear();
             foreach (var c in player.GetComponentsInChildren<Collider>(true))
                 if (c && !c.isTrigger)
-                    ignA.Add(c);
+                    riderColliders.Add(c);
             foreach (var c in mountChar.GetComponentsInChildren<Collider>(true))
                 if (c)
-                    ignB.Add(c);
-            foreach (var a in ignA)
-                foreach (var b in ignB)
+                    mountColliders.Add(c);
+            foreach (var a in riderColliders)
+                foreach (var b in mountColliders)
                     if (a && b)
                         Physics.IgnoreCollision(a, b, true);
         }
@@ -354,8 +354,8 @@ namespace MissingAnimations {
                 return;
             }
             var visual = body.visual;
-            // The pose ramps in over the first 0.15 and out between Standing and Finish0.
-            var pose = Body.Smooth(0, 0.15f, t) * (1 - Body.Smooth(Standing, Finish0, t));
+            // The pose ramps in over the first 0.15 and out between Standing and FinishTime.
+            var pose = Body.Smooth(0, 0.15f, t) * (1 - Body.Smooth(Standing, FinishTime, t));
             var w = Body.Smooth(Crouch, Standing, t);
             for (var i = 0; i < 11; i++) {
                 // Entries 0–9 use each of the first five directions twice; entry 10 uses Foot.R.
@@ -369,7 +369,7 @@ namespace MissingAnimations {
             if (!measured && body.hips) {
                 // Measured once, right after RestoreBase, as the seated hip relative to the base
                 // hip in capsule space.
-                o0 = transform.InverseTransformVector(before - body.hips.position);
+                o0 = transform.InverseTransformVector(seatedHip - body.hips.position);
                 measured = true;
             }
             visual.localRotation = Quaternion.Slerp(Quaternion.identity,
@@ -440,7 +440,7 @@ namespace MissingAnimations {
                 var last = dClip.Times.Length - 1;
                 var target = clipOrigin + saddleRot * dClip.Hips[last];
                 // The ray starts Crouch (0.30 m) above the seated hip and reaches 7 m down.
-                if (!TryClipGround(target, seatedHip.y + Crouch, mount, out groundW, out var normalY)) {
+                if (!TryClipGround(target, seatedHip.y + Crouch, mount, out groundW, out _)) {
                     groundW = new Vector3(target.x, clipOrigin.y, target.z);
                     if (ZoneSystem.instance
                         && ZoneSystem.instance.GetGroundHeight(groundW, out var h))
@@ -606,15 +606,15 @@ namespace MissingAnimations {
                 if (haveGround) groundY = ground.y;
                 // Within 0.12 m of the found ground counts as grounded.
                 var onGround = haveGround && now.y - ground.y < 0.12f;
-                var descending = rb ? rb.linearVelocity.y : 0f;
+                var verticalSpeed = rb ? rb.linearVelocity.y : 0f;
                 // A frame counts as still only after LeaveFade seconds of flight, when the game
                 // reports ground contact and the vertical speed is below Crouch. Three such frames
                 // in a row while the raycast finds no ground near mean the capsule is stuck.
                 stillFrames = airT > LeaveFade && player.IsOnGround()
-                              && Mathf.Abs(descending) < Crouch ? stillFrames + 1 : 0;
-                var comeBack = !onGround && stillFrames >= 3;
+                              && Mathf.Abs(verticalSpeed) < Crouch ? stillFrames + 1 : 0;
+                var stuck = !onGround && stillFrames >= 3;
                 // Stuck on the mount's own collider: slide the root off it sideways.
-                if (comeBack && IsOnMount(now)) {
+                if (stuck && IsOnMount(now)) {
                     var off = now - mountChar.transform.position;
                     off.y = 0;
                     if (off.sqrMagnitude < 0.0001f)
@@ -626,14 +626,14 @@ namespace MissingAnimations {
                     // the slide cannot throw the capsule back up onto the mount.
                     if (rb) { rb.position = slid; rb.linearVelocity = new Vector3(0, Mathf.Min(0f, rb.linearVelocity.y), 0); }
                     stillFrames = 0;
-                } else if (comeBack) {
+                } else if (stuck) {
                     // Stuck on something else: treat it as the ground.
                     onGround = true;
                     ground = now;
                 }
                 var ct = dClip.Times;
                 // The airborne frames follow the time left until the ground is reached.
-                float descentFrame;
+                float descentTime;
                 if (haveGround) {
                     var fall = Mathf.Max(0f, now.y - ground.y);
                     var down = rb ? -rb.linearVelocity.y : 0f;
@@ -645,17 +645,17 @@ namespace MissingAnimations {
                     // Maps the share of the flight already spent onto the clip's
                     // takeoff-to-landing time span. With airT = 0.2 and toGround = 0.2, tc aims
                     // halfway between the two.
-                    descentFrame = ct[take] + (ct[land] - ct[take])
+                    descentTime = ct[take] + (ct[land] - ct[take])
                         * Mathf.Clamp01(airT / Mathf.Max(0.05f, airT + toGround));
                 } else {
                     // Without ground below, clip time follows air time but stops at frame kh's
                     // time and waits there.
-                    descentFrame = Mathf.Min(ct[take] + airT, ct[kh]);
+                    descentTime = Mathf.Min(ct[take] + airT, ct[kh]);
                 }
                 // Clip time never runs backwards and gains at most twice the frame time. It also
                 // stays just under the landing time, so only the landing branch below sets tc to
                 // the landing time.
-                tc = Mathf.Min(Mathf.Max(tc, Mathf.Min(descentFrame, tc + 2f * dt)),
+                tc = Mathf.Min(Mathf.Max(tc, Mathf.Min(descentTime, tc + 2f * dt)),
                                ct[land] - 1e-3f);
                 // The first 0.06 s of flight never counts as landing, and neither does rising
                 // faster than 0.5, so the takeoff spot cannot end the flight at once.

@@ -27,10 +27,10 @@ namespace MissingAnimations {
             public MonsterAI ai;
             public bool aiWasOn;
             public readonly List<Animator> anims = new List<Animator>();
-            public readonly List<float> vel = new List<float>();
+            public readonly List<float> speeds = new List<float>();
         }
 
-        public static bool Active(Character b) { return b && originals.TryGetValue(b, out Original o) && o.uses > 0; }
+        public static bool Active(Character creature) { return creature && originals.TryGetValue(creature, out Original o) && o.uses > 0; }
 
         static float Slow { get { return Mathf.Clamp01(MotionSettings.MountSlow.Value); } }
 
@@ -38,26 +38,26 @@ namespace MissingAnimations {
         Original o;
         bool returned;
 
-        public Frozen(Character b) {
-            mount = b;
-            if (!b) return;
+        public Frozen(Character creature) {
+            mount = creature;
+            if (!creature) return;
 
-            if (!originals.TryGetValue(b, out o)) {
+            if (!originals.TryGetValue(creature, out o)) {
                 o = new Original();
                 // Speeds are captured only by the first holder, so later holders scale the
                 // unslowed speed rather than an already slowed one.
-                foreach (Animator a in b.GetComponentsInChildren<Animator>()) if (a) { o.anims.Add(a); o.vel.Add(a.speed); }
-                o.body = fRigid(b);
+                foreach (Animator a in creature.GetComponentsInChildren<Animator>()) if (a) { o.anims.Add(a); o.speeds.Add(a.speed); }
+                o.body = fRigid(creature);
                 if (o.body) { o.wasKinematic = o.body.isKinematic; o.savedConstraints = o.body.constraints; }
-                o.ai = b.GetComponent<MonsterAI>();
+                o.ai = creature.GetComponent<MonsterAI>();
                 if (o.ai) o.aiWasOn = o.ai.enabled;
-                originals[b] = o;
+                originals[creature] = o;
             }
             o.uses++;
 
             // A clip speed of 1 with MountSlow at 0.2 plays at 0.2. Slow is clamped, so it never
             // speeds a creature up.
-            for (int i = 0; i < o.anims.Count; i++) if (o.anims[i]) o.anims[i].speed = o.vel[i] * Slow;
+            for (int i = 0; i < o.anims.Count; i++) if (o.anims[i]) o.anims[i].speed = o.speeds[i] * Slow;
 
             if (o.body) {
                 if (!o.body.isKinematic) { o.body.linearVelocity = Vector3.zero; o.body.angularVelocity = Vector3.zero; }
@@ -72,7 +72,7 @@ namespace MissingAnimations {
             if (!mount || o == null || returned) return;
             for (int i = 0; i < o.anims.Count; i++) {
                 Animator a = o.anims[i];
-                float want = o.vel[i] * Slow;
+                float want = o.speeds[i] * Slow;
                 if (a && Mathf.Abs(a.speed - want) > 0.0001f) a.speed = want;
             }
             if (o.body && !o.body.isKinematic) { o.body.linearVelocity = Vector3.zero; o.body.angularVelocity = Vector3.zero; }
@@ -89,7 +89,7 @@ namespace MissingAnimations {
         }
 
         static void Restore(Original o) {
-            for (int i = 0; i < o.anims.Count; i++) if (o.anims[i]) o.anims[i].speed = o.vel[i];
+            for (int i = 0; i < o.anims.Count; i++) if (o.anims[i]) o.anims[i].speed = o.speeds[i];
             if (o.body) { o.body.constraints = o.savedConstraints; o.body.isKinematic = o.wasKinematic; }
             if (o.ai) o.ai.enabled = o.aiWasOn;
         }

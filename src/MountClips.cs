@@ -6,13 +6,13 @@ namespace MissingAnimations;
 
 internal static class MountClips
 {
-    internal static string ClipForMount(Character b)
+    internal static string ClipForMount(Character mount)
     {
         // Only these name prefixes have clips; any other mount, or a destroyed one, gets null and
         // nothing plays.
-        if (!b)
+        if (!mount)
             return null;
-        string lower = b.name.ToLowerInvariant();
+        string lower = mount.name.ToLowerInvariant();
         if (lower.StartsWith("lox"))
             return "Lox";
         if (lower.StartsWith("moose"))

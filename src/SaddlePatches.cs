@@ -19,9 +19,9 @@ namespace MissingAnimations
             __state = p != null && !p.IsAttached() ? p.transform.position : new Vector3(float.NaN, 0, 0);
             if (p != null && !p.IsAttached())
             {
-                Climber k = p.GetComponent<Climber>();
+                Climber climber = p.GetComponent<Climber>();
                 // The snapshot is taken while the player is still unattached.
-                if (k != null) k.Snapshot();
+                if (climber != null) climber.Snapshot();
             }
         }
 
@@ -31,8 +31,8 @@ namespace MissingAnimations
             if (p == null || float.IsNaN(__state.x) || !MotionSettings.Mine(MotionSettings.ClimbEnabled)) return;
             // The climb plays only if the player ended up attached to this saddle's point.
             if (!p.IsAttached() || p.GetAttachPoint() != __instance.m_attachPoint) return;
-            Climber k = p.GetComponent<Climber>();
-            if (k != null) k.Play(__instance, __state);
+            Climber climber = p.GetComponent<Climber>();
+            if (climber != null) climber.Play(__instance, __state);
         }
     }
 
@@ -46,8 +46,8 @@ namespace MissingAnimations
         private static bool Prefix()
         {
             Player p = Player.m_localPlayer;
-            Climber k = p ? p.GetComponent<Climber>() : null;
-            return k == null || !k.Climbing;
+            Climber climber = p ? p.GetComponent<Climber>() : null;
+            return climber == null || !climber.Climbing;
         }
     }
 
@@ -58,8 +58,8 @@ namespace MissingAnimations
         {
             // Only the local player's camera is changed.
             if (!player || player != Player.m_localPlayer) return;
-            Climber k = player.GetComponent<Climber>();
-            if (k != null && k.Climbing) { __result = k.OffsetCamera(); return; }
+            Climber climber = player.GetComponent<Climber>();
+            if (climber != null && climber.Climbing) { __result = climber.OffsetCamera(); return; }
             Dismounter d = player.GetComponent<Dismounter>();
             // The dismount's offset is subtracted from the game's result.
             if (d != null) __result -= d.Offset;
@@ -78,10 +78,10 @@ namespace MissingAnimations
         private static void Postfix(GameCamera __instance, Player player)
         {
             if (!player || player != Player.m_localPlayer) return;
-            Climber k = player.GetComponent<Climber>();
+            Climber climber = player.GetComponent<Climber>();
             // Climbing takes priority, then boarding, then dismounting. Each one sets the offset
             // and returns.
-            if (k != null && k.Climbing) { fOffset(__instance) = k.OffsetCamera(); fVel(__instance) = Vector3.zero; return; }
+            if (climber != null && climber.Climbing) { fOffset(__instance) = climber.OffsetCamera(); fVel(__instance) = Vector3.zero; return; }
             Vector3 at;
             ShipBoarder b = player.GetComponent<ShipBoarder>();
             // The target is turned into an offset from the camera's tracked player position.
