@@ -15,11 +15,11 @@ namespace MissingAnimations {
     static bool IsTub(UnityEngine.Transform ap) {
       Chair c = SeatClips.ChairFor(ap);
       if (!c) return false;
-      Piece pc = c.GetComponentInParent<Piece>();
+      Piece piece = c.GetComponentInParent<Piece>();
       // Uses the owning piece's name, or the root's name when there is no Piece. Lowercasing makes
       // the match case-insensitive.
-      string n = (pc ? pc.gameObject : c.transform.root.gameObject).name.ToLowerInvariant();
-      return n.Contains("bathtub");
+      string label = (piece ? piece.gameObject : c.transform.root.gameObject).name.ToLowerInvariant();
+      return label.Contains("bathtub");
     }
 
     // Settled: the player sits within the tub. Leaving: the stand-up clip plays and the player is still

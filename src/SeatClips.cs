@@ -66,7 +66,7 @@ namespace MissingAnimations
       return piece ? piece.transform : c.transform;
     }
 
-    internal static string Prefix(Chair c)
+    internal static string ClipPrefix(Chair c)
     {
       string kind = Kind(c);
       // Everything but thrones, unknown seats included, passes straight through.
@@ -74,15 +74,15 @@ namespace MissingAnimations
       // Judge by how high the throne's own colliders reach beside the seat; a high back
       // gets its own pose.
       Transform point = c.m_attachPoint, own = Own(c);
-      float head = 0;
+      float backTop = 0;
       // Two rays, ±.44 to the side and .2 forward, drop 1.4 from 1.4 up, so they end at seat
       // level. Only the throne's own colliders count.
       foreach (float x in new[] { -.44f, .44f })
         foreach (RaycastHit h in Physics.RaycastAll(point.position + point.rotation * new Vector3(x, 1.4f, .2f), Vector3.down, 1.4f, -1, QueryTriggerInteraction.Ignore))
           if (h.collider && own && h.collider.transform.IsChildOf(own))
-            head = Mathf.Max(head, (Quaternion.Inverse(point.rotation) * (h.point - point.position)).y);
-      // Heights are in the seat's own space. With no hit, head stays 0 and the plain pose is used.
-      return head > .88f ? "ThroneHigh" : "Throne";
+            backTop = Mathf.Max(backTop, (Quaternion.Inverse(point.rotation) * (h.point - point.position)).y);
+      // Heights are in the seat's own space. With no hit, backTop stays 0 and the plain pose is used.
+      return backTop > .88f ? "ThroneHigh" : "Throne";
     }
   }
 }

@@ -210,7 +210,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
     private void Plan(Chair c, Vector3 from)
     {
         Vector3 l = Local(c.m_attachPoint, from);
-        planPrefix = SeatClips.Prefix(c);
+        planPrefix = SeatClips.ClipPrefix(c);
         planTight = planInPlace = false;
         if (IsBath)
         {
@@ -226,7 +226,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         if (FreeStand(c, Start) && FreeStand(c, new Vector3(0, 0, 0.55f)) && MountClip.For(-1, planPrefix + "Sit") != null)
         {
             planTech = Tech.Front;
-            Box(c, out Vector2 bmi, out Vector2 mx);
+            Box(c, out _, out Vector2 mx);
             bool above = l.z > mx.y + 0.5f && Mathf.Abs(l.x) < Mathf.Max(0.8f, mx.x + 0.3f);
             planSide = above ? -1 : l.x >= 0 ? -1 : 1;
             return;
@@ -242,12 +242,12 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         }
         // No room for the normal stances: try the tight ones with a slimmer capsule.
         planTight = true;
-        bool right2 = kneeRoom && FreeStand(c, TightSide(-1), 0.2f) && MountClip.For(-1, planPrefix + "SideSit") != null;
-        bool left2 = kneeRoom && FreeStand(c, TightSide(1), 0.2f) && MountClip.For(1, planPrefix + "SideSit") != null;
-        if (right2 || left2)
+        bool tightRight = kneeRoom && FreeStand(c, TightSide(-1), 0.2f) && MountClip.For(-1, planPrefix + "SideSit") != null;
+        bool tightLeft = kneeRoom && FreeStand(c, TightSide(1), 0.2f) && MountClip.For(1, planPrefix + "SideSit") != null;
+        if (tightRight || tightLeft)
         {
             planTech = Tech.Side;
-            planSide = right2 && left2 ? (l.x <= 0 ? -1 : 1) : right2 ? -1 : 1;
+            planSide = tightRight && tightLeft ? (l.x <= 0 ? -1 : 1) : tightRight ? -1 : 1;
             return;
         }
         if (MountClip.For(-1, planPrefix + "Sit") != null)
@@ -368,7 +368,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         float side = planSide;
         foreach (float s in tryOrder)
         {
-            Arrival(c, s, l, mn, mx, out Vector3 arrive, out Vector3 pre, out float far);
+            Arrival(c, s, l, mn, mx, out Vector3 arrive, out Vector3 pre, out float preSide);
             Vector3 target = World(ap, arrive), preW = World(ap, pre);
             target.y = preW.y = start.y;
             if (new Vector2(l.x - arrive.x, l.z - arrive.z).magnitude < 0.5f) { computed = new() { start, target }; side = s; break; }   // already on the start
@@ -390,12 +390,12 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
             foreach (float stepOut in new[] { 0.6f, 1f })
             {
                 List<Vector3> alt = new() { start };
-                float xOut = far > 0 ? mx.x + stepOut : mn.x - stepOut;
+                float xOut = preSide > 0 ? mx.x + stepOut : mn.x - stepOut;
                 if (l.z < mx.y + 0.3f)
                     alt.Add(World(ap, new Vector3(xOut, 0, Mathf.Clamp(l.z, mn.y - stepOut, mx.y))));
-                float aw = Mathf.Abs(pre.x) > 0.001f ? Mathf.Sign(pre.x) : far;
-                Vector3 pw = new(pre.x + (stepOut - 0.6f) * aw, 0, pre.z);
-                alt.Add(World(ap, pw));
+                float outSign = Mathf.Abs(pre.x) > 0.001f ? Mathf.Sign(pre.x) : preSide;
+                Vector3 preOut = new(pre.x + (stepOut - 0.6f) * outSign, 0, pre.z);
+                alt.Add(World(ap, preOut));
                 if (stepOut > 0.6f) alt.Add(preW);
                 alt.Add(target);
                 for (int k = 0; k < alt.Count; k++) alt[k] = new Vector3(alt[k].x, start.y, alt[k].z);
@@ -411,20 +411,20 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         approachChair = c; approachT = 0; bestDist = float.MaxValue; bestT = 0;
     }
 
-    /// <summary>The arrival spot and the pre point before it for this side, in seat space; <paramref name="far"/> is the side the pre point lies on.</summary>
-    private void Arrival(Chair c, float side, Vector3 l, Vector2 mn, Vector2 mx, out Vector3 arrive, out Vector3 pre, out float far)
+    /// <summary>The arrival spot and the pre point before it for this side, in seat space; <paramref name="preSide"/> is the side the pre point lies on.</summary>
+    private void Arrival(Chair c, float side, Vector3 l, Vector2 mn, Vector2 mx, out Vector3 arrive, out Vector3 pre, out float preSide)
     {
         if (IsBath)
         {
             arrive = IntoBathZone(l);
             pre = new(arrive.x, 0, Mathf.Min(l.z, arrive.z - 0.5f));
-            far = 1;
+            preSide = 1;
             return;
         }
         if (IsDivan)
         {
             arrive = IntoZone(DivanZone, l);
-            far = 1;
+            preSide = 1;
             pre = divanClip == "DivanSideSit" ? new(arrive.x, 0, Mathf.Max(l.z, arrive.z + 0.5f))
                 : new(Mathf.Max(l.x, arrive.x + 0.5f), 0, arrive.z);
             return;
@@ -432,25 +432,25 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         if (planTech == Tech.Side)
         {
             arrive = planTight ? TightSide(side) : SideFeet(side);
-            far = Mathf.Sign(arrive.x);
+            preSide = Mathf.Sign(arrive.x);
             pre = new(arrive.x + 0.6f * Mathf.Sign(arrive.x), 0, arrive.z);
             return;
         }
         // Front: straight in from ahead of the seat, else from the side at the key facing across the seat.
         bool above = l.z > mx.y + 0.5f && Mathf.Abs(l.x) < Mathf.Max(0.8f, mx.x + 0.3f);
-        far = side < 0 ? 1 : -1;
+        preSide = side < 0 ? 1 : -1;
         if (planTight)
         {
             arrive = TightFront;
-            pre = new(far * Mathf.Max(0.7f, mx.x + 0.45f), 0, TightFront.z);
+            pre = new(preSide * Mathf.Max(0.7f, mx.x + 0.45f), 0, TightFront.z);
             return;
         }
         MountClip pair = MountClip.For(side, planPrefix + "Sit");
         if (above || pair == null) { arrive = Start; pre = new(Start.x, 0, Mathf.Max(l.z, Start.z + 0.6f)); return; }
-        int f = FrameFacing(pair, far > 0 ? 270 : 90, 180);
+        int f = FrameFacing(pair, preSide > 0 ? 270 : 90, 180);
         Vector3 h = pair.Hips[f];
         arrive = new(h.x, 0, h.z);
-        float xOut = far > 0 ? Mathf.Max(h.x + 0.8f, mx.x + 0.6f) : Mathf.Min(h.x - 0.8f, mn.x - 0.6f);
+        float xOut = preSide > 0 ? Mathf.Max(h.x + 0.8f, mx.x + 0.6f) : Mathf.Min(h.x - 0.8f, mn.x - 0.6f);
         pre = new(xOut, 0, h.z);
     }
 
@@ -495,8 +495,8 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
             return;
         }
         while (wp < path.Count - 1 && new Vector2(path[wp].x - pos.x, path[wp].z - pos.z).magnitude < 0.3f) wp++;
-        Vector3 dd = path[wp] - pos; dd.y = 0;
-        moveDir = dd.sqrMagnitude > 1e-6f ? dd.normalized : Vector3.zero;
+        Vector3 toWaypoint = path[wp] - pos; toWaypoint.y = 0;
+        moveDir = toWaypoint.sqrMagnitude > 1e-6f ? toWaypoint.normalized : Vector3.zero;
         if (wp == path.Count - 1 && d < 0.5f) moveDir *= Mathf.Clamp(d / 0.5f, 0.5f, 1); // ease into the arrival spot
     }
 
@@ -552,7 +552,7 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
     {
         if (Playing) Finish();
         Chair chair = SeatClips.ChairFor(ap);
-        string prefix = chair ? SeatClips.Prefix(chair) : "Chair";
+        string prefix = chair ? SeatClips.ClipPrefix(chair) : "Chair";
         if (prefix == "Divan")
         {
             if (!TryStand(ap, chair, "DivanStand", -1, true, 0.28f, false, false))
@@ -567,10 +567,10 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         }
         bool clear = !chair || FrontClear(chair);
         if (clear && TryStand(ap, chair, prefix + "Stand", -1, true)) return;
-        float sit = StandSide(ap);
-        if (chair) foreach (float s in new[] { sit, -sit }) if (TryStand(ap, chair, prefix + "SideStand", s, false)) return;
+        float riseSide = StandSide(ap);
+        if (chair) foreach (float s in new[] { riseSide, -riseSide }) if (TryStand(ap, chair, prefix + "SideStand", s, false)) return;
         if (clear && TryStand(ap, chair, prefix + "Stand", -1, true, 0.2f)) return;
-        if (chair) foreach (float s in new[] { sit, -sit }) if (TryStand(ap, chair, prefix + "SideStand", s, false, 0.2f)) return;
+        if (chair) foreach (float s in new[] { riseSide, -riseSide }) if (TryStand(ap, chair, prefix + "SideStand", s, false, 0.2f)) return;
         if (!clear && TryStand(ap, chair, prefix + "Stand", -1, true, 0.2f)) return;
         if (TryStand(ap, chair, prefix + "Stand", -1, true, 0.2f, true)) return;
         if (TryStand(ap, chair, prefix + "Stand", -1, true, 0.2f, true, true)) return;
@@ -588,8 +588,8 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         float strafe = 0;
         try { if (ZInput.GetButton("Left")) strafe -= 1; if (ZInput.GetButton("Right")) strafe += 1; if (Mathf.Abs(strafe) < .5f) strafe = ZInput.GetJoyLeftStickX(); }
         catch { strafe = 0; }
-        Vector3 f2 = Mathf.Abs(strafe) > .3f ? rot * new Vector3(Mathf.Sign(strafe), 0, 0) : f;
-        float s = (Quaternion.Inverse(ap.rotation) * f2).x;
+        Vector3 riseDir = Mathf.Abs(strafe) > .3f ? rot * new Vector3(Mathf.Sign(strafe), 0, 0) : f;
+        float s = (Quaternion.Inverse(ap.rotation) * riseDir).x;
         if (Mathf.Abs(s) < .05f) { s = lastSide; lastSide = -lastSide; }
         return s < 0 ? -1 : 1;
     }
@@ -610,12 +610,12 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
             cut = clip.Times[ci];
             Vector3 e = clip.Hips[ci];
             Vector3 feet = W(new Vector3(e.x, clip.Ground, e.z));
-            if (!FloorAt(feet, SeatFloor(chair, ap, feet.y), out float yy))
+            if (!FloorAt(feet, SeatFloor(chair, ap, feet.y), out float floorY))
             {
                 if (!force) { Finish(); return false; }
-                yy = SeatFloor(chair, ap, feet.y);
+                floorY = SeatFloor(chair, ap, feet.y);
             }
-            endLocal = new(e.x, (Quaternion.Inverse(ap.rotation) * (new Vector3(feet.x, yy, feet.z) - ap.position)).y, e.z);
+            endLocal = new(e.x, (Quaternion.Inverse(ap.rotation) * (new Vector3(feet.x, floorY, feet.z) - ap.position)).y, e.z);
             groundFix = endLocal.y - clip.Ground;
             push = 0; pushDir = Vector3.forward;
             sitting = false; t = 0; t0 = 0;
@@ -629,35 +629,35 @@ internal sealed class Sitter : MonoBehaviour, IPreCloth
         bathLift = endBack && chair ? MeasureBathLift(chair, ap) : 0;
         Vector3 dir = front ? (endBack ? Vector3.back : Vector3.forward)
                                 : new(Mathf.Sign(endHip.x), 0, 0);
-        Vector3 bestP = Vector3.zero;
-        float bestD = 0;
+        Vector3 footSpot = Vector3.zero;
+        float footY = 0;
         bool ok = false;
         push = 0; pushDir = dir;
         float floor = SeatFloor(chair, ap, W(new Vector3(0, clip.Ground, 0)).y);
-        foreach (Vector3 d2 in front ? new[] { dir } : new[] { dir, new Vector3(dir.x, 0, -0.6f).normalized, new Vector3(dir.x, 0, -1.2f).normalized })
+        foreach (Vector3 tryDir in front ? new[] { dir } : new[] { dir, new Vector3(dir.x, 0, -0.6f).normalized, new Vector3(dir.x, 0, -1.2f).normalized })
         {
             for (int k = 0; k <= 6 && !ok; k++)
             {
-                float tt = k * 0.05f;
-                Vector3 l = endHip + d2 * tt;
-                bestP = W(new Vector3(l.x, clip.Ground, l.z));
-                if (!FloorAt(bestP, floor, out bestD)) break;
-                if (Blocked(new(bestP.x, bestD, bestP.z), chair, r)) { if (front) break; continue; }
-                if (TouchesSeat(new(bestP.x, bestD, bestP.z), chair)) continue;
-                ok = true; push = tt; dir = d2; pushDir = d2;
+                float tryPush = k * 0.05f;
+                Vector3 l = endHip + tryDir * tryPush;
+                footSpot = W(new Vector3(l.x, clip.Ground, l.z));
+                if (!FloorAt(footSpot, floor, out footY)) break;
+                if (Blocked(new(footSpot.x, footY, footSpot.z), chair, r)) { if (front) break; continue; }
+                if (TouchesSeat(new(footSpot.x, footY, footSpot.z), chair)) continue;
+                ok = true; push = tryPush; dir = tryDir; pushDir = tryDir;
             }
             if (ok) break;
         }
         if (!ok && force)   // no free footing: end on the clip's own spot anyway
         {
             push = 0;
-            bestP = W(new Vector3(endHip.x, clip.Ground, endHip.z));
-            bestD = floor;
+            footSpot = W(new Vector3(endHip.x, clip.Ground, endHip.z));
+            footY = floor;
             ok = true;
         }
         if (!ok) { Finish(); return false; }
         endLocal = new Vector3(endHip.x, clip.Ground, endHip.z) + dir * push;
-        endLocal.y = (Quaternion.Inverse(ap.rotation) * (new Vector3(bestP.x, bestD, bestP.z) - ap.position)).y;
+        endLocal.y = (Quaternion.Inverse(ap.rotation) * (new Vector3(footSpot.x, footY, footSpot.z) - ap.position)).y;
         groundFix = endLocal.y - clip.Ground;
         sitting = false; t = 0; t0 = 0;
         Hold();

@@ -26,10 +26,10 @@ namespace MissingAnimations
             {
                 if (free && !hold && !Sitter.Bypass && SeatClips.On(__instance))
                 {
-                    Sitter seat = player.GetComponent<Sitter>();
-                    if (seat && seat.NeedsApproach(__instance))
+                    Sitter sitter = player.GetComponent<Sitter>();
+                    if (sitter && sitter.NeedsApproach(__instance))
                     {
-                        seat.Approach(__instance);
+                        sitter.Approach(__instance);
                         // Harmony still runs the Postfix when this Prefix skips Interact, so the
                         // NaN stops it animating a sit that never happened.
                         __state = new Vector3(float.NaN, 0f, 0f);
@@ -55,8 +55,8 @@ namespace MissingAnimations
                 // The chair can leave the player unseated, so animate only if they ended up on
                 // this chair's attach point.
                 if (!player.IsAttached() || player.GetAttachPoint() != __instance.m_attachPoint) return;
-                Sitter seat = player.GetComponent<Sitter>();
-                if (seat) seat.Sit(__instance.m_attachPoint, __state, preRot);
+                Sitter sitter = player.GetComponent<Sitter>();
+                if (sitter) sitter.Sit(__instance.m_attachPoint, __state, preRot);
             }
             catch (System.Exception e)
             {
@@ -97,8 +97,8 @@ namespace MissingAnimations
                 // Stand up only if the stop actually detached the player, and never for a dead
                 // one.
                 if (!__state || __instance.IsAttached() || __instance.IsDead()) return;
-                Sitter seat = __instance.GetComponent<Sitter>();
-                if (seat) seat.Stand(__state);
+                Sitter sitter = __instance.GetComponent<Sitter>();
+                if (sitter) sitter.Stand(__state);
             }
             catch (System.Exception e)
             {
@@ -116,17 +116,17 @@ namespace MissingAnimations
             bool attack, bool secondaryAttack, bool block, bool jump, bool crouch, bool dodge)
         {
             if (__instance != Player.m_localPlayer) return;
-            Sitter seat = __instance.GetComponent<Sitter>();
-            if (!seat) return;
+            Sitter sitter = __instance.GetComponent<Sitter>();
+            if (!sitter) return;
 
-            if (movedir.sqrMagnitude > 0.01f) seat.WalkOut();
-            if (!seat.Approaching) return;
+            if (movedir.sqrMagnitude > 0.01f) sitter.WalkOut();
+            if (!sitter.Approaching) return;
 
             // A squared length of 0.01 is a stick length of 0.1, so smaller drift does not cancel.
             if (movedir.sqrMagnitude > 0.01f | attack | secondaryAttack | block | jump | crouch | dodge)
-                seat.CancelApproach();
+                sitter.CancelApproach();
             else
-                __instance.SetMoveDir(seat.ApproachDir());
+                __instance.SetMoveDir(sitter.ApproachDir());
         }
     }
 }
