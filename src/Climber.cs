@@ -83,8 +83,7 @@ internal sealed class Climber : MonoBehaviour, IPreCloth
             snapshot[t] = t.localRotation;
         this.snapshotHips = body.hips.rotation;
         this.snapshotHipsPos = body.hips.position;
-        Vector3 hipsForward = Quaternion.Inverse(body.hips.rotation) * transform.forward;
-        this.hipsForwardAxis = hipsForward;
+        this.hipsForwardAxis = Quaternion.Inverse(body.hips.rotation) * transform.forward;
     }
 
     /// <summary>

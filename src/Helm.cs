@@ -12,11 +12,11 @@ internal static class HelmTakePatch {
     /// <summary>The player's starting position and rotation, read in the prefix.</summary>
     private static void Prefix(out Vector3 __state) {
         Player me = Player.m_localPlayer;
-        bool me2 = me && !me.IsAttached();
+        bool unattached = me && !me.IsAttached();
         // A NaN x marks a missing or already attached local player, and the postfix then skips.
         // The rotation goes to a static because __state holds only the position.
-        __state = me2 ? me.transform.position : new Vector3(float.NaN, 0, 0);
-        preRot = me2 ? me.transform.rotation : Quaternion.identity;
+        __state = unattached ? me.transform.position : new Vector3(float.NaN, 0, 0);
+        preRot = unattached ? me.transform.rotation : Quaternion.identity;
     }
 
     private static void Postfix(ShipControlls __instance, Vector3 __state) {
@@ -207,8 +207,7 @@ internal static class HelmRudderPatch {
                     // stops at 25.
                     if (maxT < 999f) raw = Mathf.Min(raw, maxT - ampSmooth);
                     if (minT > -999f) raw = Mathf.Max(raw, minT + ampSmooth);
-                    float eased = raw;
-                    Quaternion want = Quaternion.Euler(0f, eased, 0f) * Quaternion.Euler(0f, p, 0f);
+                    Quaternion want = Quaternion.Euler(0f, raw, 0f) * Quaternion.Euler(0f, p, 0f);
                     // Halfway from the game's rotation to ours.
                     __instance.m_rudderObject.transform.localRotation = Quaternion.Slerp(__state, want, 0.5f);
                 }
