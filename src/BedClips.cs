@@ -14,8 +14,8 @@ namespace MissingAnimations {
     // The clip is chosen per bed, from the name of the piece the bed belongs to.
     internal static string ForBed(Bed b) {
       if (!b) return null;
-      Piece pp = b.GetComponentInParent<Piece>();
-      string n = (pp ? pp.gameObject : b.transform.root.gameObject).name.ToLowerInvariant();
+      Piece piece = b.GetComponentInParent<Piece>();
+      string n = (piece ? piece.gameObject : b.transform.root.gameObject).name.ToLowerInvariant();
       // The result is a clip key. Any other name returns null, and the callers then leave that bed
       // to the game's own animation.
       if (n.StartsWith("piece_bed02")) return "piece_bed02";

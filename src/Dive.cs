@@ -53,7 +53,7 @@ internal sealed class Diver : MonoBehaviour {
     private ZNetView nview;
     private Body body;
     private Phase phase;
-    private float t, tw, speed = 1f, clip0, abortT, abortFrom, lastF;
+    private float t, tw, speed = 1f, clip0, abortT, abortFrom, lastWeight;
     private bool armed = true;
     /// <summary>
     /// The abort signal carries the sequence of the dive it cancels.
@@ -112,17 +112,17 @@ internal sealed class Diver : MonoBehaviour {
     }
 
     private Vector3 estVel, lastPos;
-    private float acc;
+    private float sinceUpdate;
 
     private void Track(float dt) {
-        acc += dt;
+        sinceUpdate += dt;
         // Remote positions can repeat for several frames, so time accumulates until the character
         // moves more than 1 mm. Then 0.5 m seen after three 0.02 s frames gives 8.3 m/s, not 25.
         // After 0.3 s without movement the estimate drops to zero.
-        if ((transform.position - lastPos).sqrMagnitude > 0.000001f || acc > 0.3f) {
-            estVel = (transform.position - lastPos) / Mathf.Max(acc, 0.001f);
+        if ((transform.position - lastPos).sqrMagnitude > 0.000001f || sinceUpdate > 0.3f) {
+            estVel = (transform.position - lastPos) / Mathf.Max(sinceUpdate, 0.001f);
             lastPos = transform.position;
-            acc = 0;
+            sinceUpdate = 0;
         }
     }
 
@@ -160,7 +160,7 @@ internal sealed class Diver : MonoBehaviour {
         const float h = 0.03f;
         float gravity = Physics.gravity.y;
         float sea = SeaLevel;
-        Vector3 right = Vector3.up * 0.55f;
+        Vector3 lift = Vector3.up * 0.55f;
         for (float time = 0; time < 3.5f; time += h) {
             Vector3 from = p;
             // Velocity changes before position, in 0.03 s steps over at most 3.5 s.
@@ -168,14 +168,14 @@ internal sealed class Diver : MonoBehaviour {
             p += v * h;
             Vector3 ds = p - from;
             float d = ds.magnitude;
-            if (d > 0.0001f && Physics.SphereCast(from + right, 0.3f, ds / d, out _, d, solidMask, QueryTriggerInteraction.Ignore)) return -1f;
+            if (d > 0.0001f && Physics.SphereCast(from + lift, 0.3f, ds / d, out _, d, solidMask, QueryTriggerInteraction.Ignore)) return -1f;
             if (p.y <= sea) {
                 Vector3 f = new Vector3(v.x, 0, v.z);
-                Vector3 around = f.sqrMagnitude > 0.01f ? f.normalized : transform.forward;
+                Vector3 heading = f.sqrMagnitude > 0.01f ? f.normalized : transform.forward;
                 // Seven points along the horizontal heading, from half a metre behind to 2.5
                 // ahead, must all be deep, or the whole arc is rejected.
                 for (float r = -0.5f; r <= 2.51f; r += 0.5f) {
-                    Vector3 q = p + around * r;
+                    Vector3 q = p + heading * r;
                     if (!DeepWaterAt(q.x, q.z, out _)) return -1f;
                 }
                 if (!DeepWaterAt(p.x, p.z, out float level)) return -1f;
@@ -190,12 +190,12 @@ internal sealed class Diver : MonoBehaviour {
         velocity.y = 0;
         // A horizontal speed under 0.2 counts as facing, so a near-vertical jump is not rejected.
         if (velocity.sqrMagnitude < 0.04f) return true;
-        Vector3 d = transform.forward;
+        Vector3 facing = transform.forward;
         Vector3 intent = fMoveDir(player);
         intent.y = 0;
         // Facing must be within about 81 degrees of the horizontal velocity, and move input must
         // not point against it.
-        return Vector3.Dot(d, velocity.normalized) > 0.15f && (intent.sqrMagnitude < 0.01f || Vector3.Dot(intent, velocity.normalized) >= 0f);
+        return Vector3.Dot(facing, velocity.normalized) > 0.15f && (intent.sqrMagnitude < 0.01f || Vector3.Dot(intent, velocity.normalized) >= 0f);
     }
 
     private bool HeadUnderWater() {
@@ -315,7 +315,7 @@ internal sealed class Diver : MonoBehaviour {
         if (phase == Phase.Abort || phase == Phase.None) return;
         SignalAbort();
         // The wind-down starts from the current blend weight, so an abort does not snap.
-        abortFrom = lastF;
+        abortFrom = lastWeight;
         phase = Phase.Abort;
         abortT = 0;
     }
@@ -324,7 +324,7 @@ internal sealed class Diver : MonoBehaviour {
         if (phase == Phase.None) return;
         phase = Phase.None;
         announcedSeq = 0;
-        lastF = 0;
+        lastWeight = 0;
         body.GiveBack();
         body.Unclaim(this);
     }
@@ -350,15 +350,15 @@ internal sealed class Diver : MonoBehaviour {
 
     private void Pose() {
         if (phase == Phase.None || !body.Ready) return;
-        float pitch, f;
+        float pitch, weight;
         float sink = 0;
         if (phase == Phase.Abort) {
             pitch = lastPitch;
             sink = lastSink;
-            f = abortFrom * (1 - Body.Smooth(0, AbortDuration, abortT));
+            weight = abortFrom * (1 - Body.Smooth(0, AbortDuration, abortT));
         } else if (phase == Phase.Step) {
             pitch = Sample(Poses.Leap, t, float.NaN);
-            f = Body.Smooth(0, 0.08f, t);
+            weight = Body.Smooth(0, 0.08f, t);
         } else if (phase == Phase.Air) {
             float full = Poses.Leap[Poses.Leap.Length - 1][0];
             float clipT = clip0 + t * speed;
@@ -367,26 +367,26 @@ internal sealed class Diver : MonoBehaviour {
             if (clipT > full) pitch = Mathf.Lerp(pitch, 165, Body.Smooth(0, 0.4f, clipT - full));
             // A dive entering the clip at 0.30 fades in over 0.15 s. Otherwise it is at full
             // weight at once.
-            f = clip0 > AbortDuration ? Body.Smooth(0, AbortDuration, t) : 1;
+            weight = clip0 > AbortDuration ? Body.Smooth(0, AbortDuration, t) : 1;
             airPitch = pitch;
         } else {
             pitch = Sample(Poses.Submerged, tw, airPitch);
             // Fades out between 1.2 and 1.6, where Think ends the dive.
-            f = 1 - Body.Smooth(1.2f, 1.6f, tw);
+            weight = 1 - Body.Smooth(1.2f, 1.6f, tw);
             // Sink rises and falls back to zero over the first 1.1, peaking at 0.55.
             sink = MotionSettings.ExtraSink.Value * Mathf.Sin(Mathf.PI * Mathf.Clamp01(tw / 1.1f));
         }
-        lastF = f;
+        lastWeight = weight;
         lastPitch = pitch;
         lastSink = sink;
 
-        Quaternion q = Quaternion.AngleAxis(pitch * f, Vector3.right);
+        Quaternion q = Quaternion.AngleAxis(pitch * weight, Vector3.right);
         body.visual.localRotation = q;
         // Pitches about Pivot, 0.95 above the root, instead of the feet. A 90 degree pitch gives
         // an offset of (0, 0.95, -0.95).
-        body.visual.localPosition = Pivot - q * Pivot + Vector3.down * sink * f;
+        body.visual.localPosition = Pivot - q * Pivot + Vector3.down * sink * weight;
         body.RestoreBase();
-        body.Write(dirs, f, 0.8f);
+        body.Write(dirs, weight, 0.8f);
         body.RecordWritten();
     }
 

@@ -38,11 +38,11 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
     private static readonly int AttachBed = Animator.StringToHash("attach_bed");
 
     /// <summary>
-    /// L and Wd are inverses: an unrotated anchor at (10,0,0) maps world (11,0,2) to local (1,0,2)
+    /// Local and World are inverses: an unrotated anchor at (10,0,0) maps world (11,0,2) to local (1,0,2)
     /// and back.
     /// </summary>
-    private static Vector3 L(Transform ap, Vector3 w) => Quaternion.Inverse(ap.rotation)*(w - ap.position);
-    private static Vector3 Wd(Transform ap, Vector3 l) => ap.position + ap.rotation*l;
+    private static Vector3 Local(Transform ap, Vector3 w) => Quaternion.Inverse(ap.rotation)*(w - ap.position);
+    private static Vector3 World(Transform ap, Vector3 l) => ap.position + ap.rotation*l;
 
     /// <summary>Extent of the bed's colliders in the anchor's space, with a default
     /// rectangle when it has none.</summary>
@@ -60,7 +60,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
             {
                 // The two low bits of i pick the four x/z corners; y is taken at the center since
                 // only x and z are kept.
-                var l = L(ap, new(((i&1)==0 ? bd.min.x : bd.max.x), bd.center.y, ((i&2)==0 ? bd.min.z : bd.max.z)));
+                var l = Local(ap, new(((i&1)==0 ? bd.min.x : bd.max.x), bd.center.y, ((i&2)==0 ? bd.min.z : bd.max.z)));
                 if (!seen) { min = max = new(l.x, l.z); seen = true; }
                 min = Vector2.Min(min, new(l.x, l.z)); max = Vector2.Max(max, new(l.x, l.z));
             }
@@ -97,7 +97,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         w = Vector3.zero;
         var c = MountClip.For(sd, "BedLie_"+kind); if (c == null) return false;
         var h = c.Hips[0]; var ap = b.m_spawnPoint;
-        w = Wd(ap, new(h.x, c.Ground, h.z));
+        w = World(ap, new(h.x, c.Ground, h.z));
         // Ground is looked for from 0.5 above to 0.7 below; when none is hit, the clip's height is
         // kept.
         if (Physics.Raycast(w + Vector3.up*.5f, Vector3.down, out var hit, 1.2f, Floor, QueryTriggerInteraction.Ignore))
@@ -114,8 +114,8 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         string kind = BedClips.ForBed(b);
         // The player's side of the anchor's x axis picks side -1 for x >= 0, the same rule Lie
         // uses.
-        float s0 = L(b.m_spawnPoint, transform.position).x >= 0 ? -1f : 1f;
-        foreach (float sd in new[]{s0, -s0})
+        float near = Local(b.m_spawnPoint, transform.position).x >= 0 ? -1f : 1f;
+        foreach (float sd in new[]{near, -near})
         {
             if (!StartOf(b, kind, sd, out var start) || !Free(start, b.transform.root)) continue;
             var d = start - transform.position; d.y = 0;
@@ -130,14 +130,14 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         string kind = BedClips.ForBed(b);
         var ap = b.m_spawnPoint; var root = b.transform.root;
         var pos = transform.position;
-        var here = L(ap, pos);   // which side of the bed the player is on
+        var here = Local(ap, pos);   // which side of the bed the player is on
         BedBox(b, out var bmin, out var bmax);
 
         // Try the near side, then the far one: first a found path, then a walk
         // around the bed, and only doze in place when none clears.
         List<Vector3> best = null;
-        float keep = here.x >= 0 ? -1f : 1f;
-        foreach (float sd in new[]{keep, -keep})
+        float near = here.x >= 0 ? -1f : 1f;
+        foreach (float sd in new[]{near, -near})
         {
             if (!StartOf(b, kind, sd, out var start) || !Free(start, root)) continue;
             var route = new List<Vector3>();
@@ -148,7 +148,7 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
                 for (var i = 1; i < route.Count && !through; i++)
                     for (int s = 0; s <= 10; s++)
                     {
-                        var q = L(ap, Vector3.Lerp(route[i-1], route[i], s/10f));
+                        var q = Local(ap, Vector3.Lerp(route[i-1], route[i], s/10f));
                         // bmin.y and bmax.y hold z extents, widened by 0.2 m.
                         if (q.x > bmin.x-.2f && q.x < bmax.x+.2f && q.z > bmin.y-.2f && q.z < bmax.y+.2f) { through = true; break; }
                     }
@@ -168,8 +168,8 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
             if (sd < 0 ? here.x <= bmax.x : here.x >= bmin.x)
             {
                 // From beside the bed, first step out past its end.
-                if (here.z < bmax.y + .3f && here.z > bmin.y - .3f) raw.Add(Wd(ap, new(here.x, 0, bz)));
-                raw.Add(Wd(ap, new(bx, 0, bz)));
+                if (here.z < bmax.y + .3f && here.z > bmin.y - .3f) raw.Add(World(ap, new(here.x, 0, bz)));
+                raw.Add(World(ap, new(bx, 0, bz)));
             }
             raw.Add(start);
             // Every point is flattened to the player's height, including start, so checks run at
@@ -565,11 +565,11 @@ internal sealed class Sleeper : MonoBehaviour, IPreCloth
         var pivotRot = Quaternion.identity;
         if (lying)
         {
-            float rot = Body.Smooth(0f, fade, t);
-            pivotRot = Quaternion.AngleAxis(dyaw * (1f - rot), Vector3.up);
+            float settle = Body.Smooth(0f, fade, t);
+            pivotRot = Quaternion.AngleAxis(dyaw * (1f - settle), Vector3.up);
             // Early on, the hips are turned about the pivot and shifted by offset; both shrink to
-            // nothing as rot reaches 1.
-            hips = pivot + pivotRot * (hips - pivot) + offset * (1f - rot);
+            // nothing as settle reaches 1.
+            hips = pivot + pivotRot * (hips - pivot) + offset * (1f - settle);
             // The height difference from the start fades over 1.2 s, separately from the turn.
             hips.y += (p0.y - clip.Ground) * (1f - Body.Smooth(0f, 1.2f, t));   // from the starting height
         }
