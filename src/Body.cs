@@ -64,7 +64,7 @@ namespace MissingAnimations {
         /// the child of one slot and the parent of the next.
         /// </summary>
         public readonly Transform[] segChild = new Transform[11];
-        public readonly Transform[] finger = new Transform[2]; // caps the wrist, both hands
+        public readonly Transform[] middleFinger = new Transform[2]; // caps the wrist, both hands
         public readonly Transform[] indexFinger = new Transform[2];
         public readonly Transform[] pinky = new Transform[2];
 
@@ -93,63 +93,63 @@ namespace MissingAnimations {
         /// Below zero means nothing has been recorded yet, so the speed cap is skipped.
         /// </summary>
         float lastRecord = -1f;
-        bool ok;
+        bool searched;
 
         public Body(Player p) { player = p; }
 
         // Once setup has run with nothing in it, it never retries.
         public bool Ready {
             get {
-                if (!ok) Find();
+                if (!searched) Find();
                 return visual && touched.Count > 0;
             }
         }
 
         void Find() {
-            ok = true;
+            searched = true;
             GameObject v = fVisual(player);
             visual = v ? v.transform : null;
             // A visual that is the player's own root counts as missing, so Ready stays false and
             // GiveBack never zeroes the root's local pose.
             if (visual == player.transform) visual = null;
 
-            // Must be found before B, which asks this Animator first.
+            // Must be found before FindBone, which asks this Animator first.
             anim = player.GetComponentInChildren<Animator>();
-            hips = B(HumanBodyBones.Hips, "Hips");
-            spine = B(HumanBodyBones.Spine, "Spine");
-            neck = B(HumanBodyBones.Neck, "Neck");
-            head = B(HumanBodyBones.Head, "Head");
-            seg[0] = B(HumanBodyBones.RightUpperArm, "RightArm");
-            segChild[0] = B(HumanBodyBones.RightLowerArm, "RightForeArm");
-            seg[1] = B(HumanBodyBones.LeftUpperArm, "LeftArm");
-            segChild[1] = B(HumanBodyBones.LeftLowerArm, "LeftForeArm");
+            hips = FindBone(HumanBodyBones.Hips, "Hips");
+            spine = FindBone(HumanBodyBones.Spine, "Spine");
+            neck = FindBone(HumanBodyBones.Neck, "Neck");
+            head = FindBone(HumanBodyBones.Head, "Head");
+            seg[0] = FindBone(HumanBodyBones.RightUpperArm, "RightArm");
+            segChild[0] = FindBone(HumanBodyBones.RightLowerArm, "RightForeArm");
+            seg[1] = FindBone(HumanBodyBones.LeftUpperArm, "LeftArm");
+            segChild[1] = FindBone(HumanBodyBones.LeftLowerArm, "LeftForeArm");
             // Slots 2 and 3 start at the forearms, so ApplyLimits can pair side i with i+2, i+4,
             // i+6 and i+8.
             seg[2] = segChild[0];
-            segChild[2] = B(HumanBodyBones.RightHand, "RightHand");
+            segChild[2] = FindBone(HumanBodyBones.RightHand, "RightHand");
             seg[3] = segChild[1];
-            segChild[3] = B(HumanBodyBones.LeftHand, "LeftHand");
-            seg[4] = B(HumanBodyBones.RightUpperLeg, "RightUpLeg");
-            segChild[4] = B(HumanBodyBones.RightLowerLeg, "RightLeg");
-            seg[5] = B(HumanBodyBones.LeftUpperLeg, "LeftUpLeg");
-            segChild[5] = B(HumanBodyBones.LeftLowerLeg, "LeftLeg");
+            segChild[3] = FindBone(HumanBodyBones.LeftHand, "LeftHand");
+            seg[4] = FindBone(HumanBodyBones.RightUpperLeg, "RightUpLeg");
+            segChild[4] = FindBone(HumanBodyBones.RightLowerLeg, "RightLeg");
+            seg[5] = FindBone(HumanBodyBones.LeftUpperLeg, "LeftUpLeg");
+            segChild[5] = FindBone(HumanBodyBones.LeftLowerLeg, "LeftLeg");
             seg[6] = segChild[4];
-            segChild[6] = B(HumanBodyBones.RightFoot, "RightFoot");
+            segChild[6] = FindBone(HumanBodyBones.RightFoot, "RightFoot");
             seg[7] = segChild[5];
-            segChild[7] = B(HumanBodyBones.LeftFoot, "LeftFoot");
+            segChild[7] = FindBone(HumanBodyBones.LeftFoot, "LeftFoot");
             seg[8] = segChild[6];
-            segChild[8] = B(HumanBodyBones.RightToes, "RightToeBase");
+            segChild[8] = FindBone(HumanBodyBones.RightToes, "RightToeBase");
             seg[9] = segChild[7];
-            segChild[9] = B(HumanBodyBones.LeftToes, "LeftToeBase");
+            segChild[9] = FindBone(HumanBodyBones.LeftToes, "LeftToeBase");
             seg[10] = neck;
             segChild[10] = head;
 
-            finger[0] = B(HumanBodyBones.RightMiddleProximal, "RightHandMiddle1");
-            indexFinger[0] = B(HumanBodyBones.RightIndexProximal, "RightHandIndex1");
-            pinky[0] = B(HumanBodyBones.RightLittleProximal, "RightHandPinky1");
-            finger[1] = B(HumanBodyBones.LeftMiddleProximal, "LeftHandMiddle1");
-            indexFinger[1] = B(HumanBodyBones.LeftIndexProximal, "LeftHandIndex1");
-            pinky[1] = B(HumanBodyBones.LeftLittleProximal, "LeftHandPinky1");
+            middleFinger[0] = FindBone(HumanBodyBones.RightMiddleProximal, "RightHandMiddle1");
+            indexFinger[0] = FindBone(HumanBodyBones.RightIndexProximal, "RightHandIndex1");
+            pinky[0] = FindBone(HumanBodyBones.RightLittleProximal, "RightHandPinky1");
+            middleFinger[1] = FindBone(HumanBodyBones.LeftMiddleProximal, "LeftHandMiddle1");
+            indexFinger[1] = FindBone(HumanBodyBones.LeftIndexProximal, "LeftHandIndex1");
+            pinky[1] = FindBone(HumanBodyBones.LeftLittleProximal, "LeftHandPinky1");
 
             touched.Clear();
             if (spine) touched.Add(spine);
@@ -164,7 +164,7 @@ namespace MissingAnimations {
         }
 
         // The Animator asks its avatar, but a name does not care whether the rig has one.
-        Transform B(HumanBodyBones hb, string name) {
+        Transform FindBone(HumanBodyBones hb, string name) {
             Transform t = null;
             if (anim && anim.isHuman) t = anim.GetBoneTransform(hb);
             // Inactive children are searched too.
@@ -206,7 +206,7 @@ namespace MissingAnimations {
             for (int i = 0; i < 2; i++) {
                 HingeCap(seg[i], seg[i + 2], segChild[i + 2], ElbowMax);
                 Knee(seg[i + 4], seg[i + 6], segChild[i + 6]);
-                HingeCap(seg[i + 2], segChild[i + 2], finger[i], WristMax);
+                HingeCap(seg[i + 2], segChild[i + 2], middleFinger[i], WristMax);
                 Ankle(seg[i + 6], segChild[i + 6], segChild[i + 8]);
             }
 

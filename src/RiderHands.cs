@@ -21,7 +21,7 @@ namespace MissingAnimations
     SaddleNoRein saddle;
     GameObject drawing;
     Mesh rope;
-    Vector3[] cv, cn;
+    Vector3[] ropeVerts, ropeNormals;
     float Thickness = .018f;
     const int Rings = 26;
     float mountedFor = -1;
@@ -77,15 +77,15 @@ namespace MissingAnimations
       Sadle sadle = rider ? rider.GetComponentInChildren<Sadle>() : null;
       // Only the saddle whose attach point is this very seat counts.
       if (!sadle || sadle.m_attachPoint != a) return;
-      SkinnedMeshRenderer mine = sadle.GetComponent<SkinnedMeshRenderer>();
-      if (!mine) mine = sadle.GetComponentInChildren<SkinnedMeshRenderer>();
-      if (!mine || !mine.sharedMesh) return;
-      Mesh mesh = mine.sharedMesh;
+      SkinnedMeshRenderer saddleRenderer = sadle.GetComponent<SkinnedMeshRenderer>();
+      if (!saddleRenderer) saddleRenderer = sadle.GetComponentInChildren<SkinnedMeshRenderer>();
+      if (!saddleRenderer || !saddleRenderer.sharedMesh) return;
+      Mesh mesh = saddleRenderer.sharedMesh;
       if (realOf.TryGetValue(mesh, out Mesh genuine) && genuine) mesh = genuine; // an earlier mount already swapped a mesh in
-      SaddleNoRein swap = SaddleNoRein.Halt(mesh);
+      SaddleNoRein swap = SaddleNoRein.For(mesh);
       // The saddle's renderer needs at least as many bones as the swap binds.
-      if (swap == null || mine.bones == null || mine.bones.Length < swap.Bind.Length) return;
-      smr = mine; original = mesh; saddle = swap;
+      if (swap == null || saddleRenderer.bones == null || saddleRenderer.bones.Length < swap.Bind.Length) return;
+      smr = saddleRenderer; original = mesh; saddle = swap;
       mountedFor = 0;
       if (swap.MeshData) realOf[swap.MeshData] = mesh;
     }
@@ -137,7 +137,7 @@ namespace MissingAnimations
       // With a bent mesh the saddle's own rein is deformed. Otherwise the generated tube is
       // uploaded.
       if (bentMesh != null) Bend(b, Crossed);
-      else { rope.vertices = cv; rope.normals = cn; rope.RecalculateBounds(); }
+      else { rope.vertices = ropeVerts; rope.normals = ropeNormals; rope.RecalculateBounds(); }
     }
 
     // One rein: along the saddle mesh's own trail, then on to the hand.
@@ -233,7 +233,7 @@ namespace MissingAnimations
     {
       float total = 0;
       for (int i = 1; i < pts.Count; i++) total += Vector3.Distance(pts[i - 1], pts[i]);
-      float best = float.MaxValue, at = 0, mine = 0;
+      float best = float.MaxValue, at = 0, walked = 0;
       c = pts[0]; t = pts.Count > 1 ? (pts[1] - pts[0]).normalized : Vector3.forward;
       for (int i = 1; i < pts.Count; i++)
       {
@@ -241,8 +241,8 @@ namespace MissingAnimations
         float m = d.magnitude, f = m > 1e-6f ? Mathf.Clamp01(Vector3.Dot(p - a, d) / (m * m)) : 0;
         Vector3 q = a + d * f;
         float s = (p - q).sqrMagnitude;
-        if (s < best) { best = s; c = q; t = m > 1e-6f ? d / m : t; at = total > 1e-6f ? (mine + m * f) / total : 0; }
-        mine += m;
+        if (s < best) { best = s; c = q; t = m > 1e-6f ? d / m : t; at = total > 1e-6f ? (walked + m * f) / total : 0; }
+        walked += m;
       }
       dist = Mathf.Sqrt(best);
       return at;
@@ -256,16 +256,16 @@ namespace MissingAnimations
     {
       float total = 0;
       for (int i = 1; i < pts.Count; i++) total += Vector3.Distance(pts[i - 1], pts[i]);
-      float want = total * Mathf.Clamp01(f), mine = 0;
+      float want = total * Mathf.Clamp01(f), walked = 0;
       for (int i = 1; i < pts.Count; i++)
       {
         float m = Vector3.Distance(pts[i - 1], pts[i]);
-        if (mine + m >= want || i == pts.Count - 1)
+        if (walked + m >= want || i == pts.Count - 1)
         {
           t = m > 1e-6f ? (pts[i] - pts[i - 1]) / m : Vector3.forward;
-          return Vector3.Lerp(pts[i - 1], pts[i], m > 1e-6f ? Mathf.Clamp01((want - mine) / m) : 0);
+          return Vector3.Lerp(pts[i - 1], pts[i], m > 1e-6f ? Mathf.Clamp01((want - walked) / m) : 0);
         }
-        mine += m;
+        walked += m;
       }
       t = Vector3.forward;
       return pts[0];
@@ -354,8 +354,8 @@ namespace MissingAnimations
       {
         float g = v * Mathf.PI * 2 / Sides;
         Vector3 o = n * Mathf.Cos(g) + q * Mathf.Sin(g);
-        cv[k] = drawing.transform.InverseTransformPoint(p + o * Thickness);
-        cn[k] = drawing.transform.InverseTransformDirection(o);
+        ropeVerts[k] = drawing.transform.InverseTransformPoint(p + o * Thickness);
+        ropeNormals[k] = drawing.transform.InverseTransformDirection(o);
         k++;
       }
       return k;
@@ -380,12 +380,12 @@ namespace MissingAnimations
     // The vertex of their rein that each ring of the created tube takes its look from.
     int RingOrigin(int seg, int r, int[] rings)
     {
-      int[] ownEnd = seg == 2 ? saddle.Trails[1] : seg == 0 ? saddle.Trails[0] : (saddle.Trails[0] ?? saddle.Trails[1]);
-      if (ownEnd == null || ownEnd.Length == 0) return -1;
-      if (seg == 1) return ownEnd[ownEnd.Length - 1];
+      int[] trail = seg == 2 ? saddle.Trails[1] : seg == 0 ? saddle.Trails[0] : (saddle.Trails[0] ?? saddle.Trails[1]);
+      if (trail == null || trail.Length == 0) return -1;
+      if (seg == 1) return trail[trail.Length - 1];
       // Spreads rings evenly over the trail. With 26 rings and 6 trail vertices, ring 12 takes
       // index round(2.4) = 2.
-      return ownEnd[Mathf.Clamp(Mathf.RoundToInt((float)r / (Mathf.Max(1, rings[seg] - 1)) * (ownEnd.Length - 1)), 0, ownEnd.Length - 1)];
+      return trail[Mathf.Clamp(Mathf.RoundToInt((float)r / (Mathf.Max(1, rings[seg] - 1)) * (trail.Length - 1)), 0, trail.Length - 1)];
     }
 
     // Gives every ring the tint and outline of the rein it belongs to.
@@ -443,7 +443,7 @@ namespace MissingAnimations
         rope = new Mesh { name = "MissingAnimations_Rein" };
         // Vertices are rewritten every frame.
         rope.MarkDynamic();
-        cv = new Vector3[n]; cn = new Vector3[n];
+        ropeVerts = new Vector3[n]; ropeNormals = new Vector3[n];
         List<int> t = new List<int>();
         int from = 0;
         foreach (int rr in rings)
@@ -461,7 +461,7 @@ namespace MissingAnimations
           }
           from += rr * Sides;
         }
-        rope.vertices = cv;
+        rope.vertices = ropeVerts;
         rope.uv = RopeUvs(rings);
         rope.triangles = t.ToArray();
       }

@@ -36,7 +36,7 @@ namespace MissingAnimations
 
         private static readonly Dictionary<string, SaddleNoRein> cache = new Dictionary<string, SaddleNoRein>();
 
-        public static SaddleNoRein Halt(Mesh original)
+        public static SaddleNoRein For(Mesh original)
         {
             // A mesh named Saddle with 1200 vertices looks up Saddle_1200.bin. Stripping _noRein
             // makes an already processed mesh map to the same entry.
@@ -88,17 +88,17 @@ namespace MissingAnimations
                 for (int h = 0; h < 2; h++)
                 {
                     // Files that end here give empty trails and hoops.
-                    int n2 = r.BaseStream.Position < r.BaseStream.Length ? r.ReadInt32() : 0;
-                    var trail = new int[n2];
-                    for (int i = 0; i < n2; i++) trail[i] = r.ReadInt32();
-                    s.Trails[h] = n2 > 0 ? trail : new int[] { h == 0 ? s.RingLeft : s.RingRight };
+                    int count = r.BaseStream.Position < r.BaseStream.Length ? r.ReadInt32() : 0;
+                    var trail = new int[count];
+                    for (int i = 0; i < count; i++) trail[i] = r.ReadInt32();
+                    s.Trails[h] = count > 0 ? trail : new int[] { h == 0 ? s.RingLeft : s.RingRight };
                 }
                 for (int h = 0; h < 2; h++)
                 {
-                    int n2 = r.BaseStream.Position < r.BaseStream.Length ? r.ReadInt32() : 0;
-                    var v = new int[n2];
-                    for (int i = 0; i < n2; i++) v[i] = r.ReadInt32();
-                    s.Hoops[h] = v;
+                    int count = r.BaseStream.Position < r.BaseStream.Length ? r.ReadInt32() : 0;
+                    var hoop = new int[count];
+                    for (int i = 0; i < count; i++) hoop[i] = r.ReadInt32();
+                    s.Hoops[h] = hoop;
                 }
 
                 List<int[]> submeshes = null;
@@ -202,7 +202,7 @@ namespace MissingAnimations
                 mesh.name = original.name + "_noRein";
                 int main = 0, mainN = -1;
                 var used = new HashSet<int>();
-                var reinTouched = new List<int>();
+                var reinTris = new List<int>();
                 for (int sm = 0; sm < mesh.subMeshCount; sm++)
                 {
                     var old = original.GetTriangles(sm);
@@ -220,7 +220,7 @@ namespace MissingAnimations
                         {
                             reinN++;
                             used.Add(old[t]); used.Add(old[t + 1]); used.Add(old[t + 2]);
-                            reinTouched.Add(old[t]); reinTouched.Add(old[t + 1]); reinTouched.Add(old[t + 2]);
+                            reinTris.Add(old[t]); reinTris.Add(old[t + 1]); reinTris.Add(old[t + 2]);
                         }
                     }
                     mesh.SetTriangles(cleaned, sm);
@@ -228,7 +228,7 @@ namespace MissingAnimations
                     if (reinN > mainN) { mainN = reinN; main = sm; }
                 }
                 saddle.ReinSubmesh = main;
-                saddle.ReinTris = reinTouched.ToArray();
+                saddle.ReinTris = reinTris.ToArray();
                 var colours = original.colors;
                 // Colours and the second UV set are kept only with one entry per vertex.
                 if (colours != null && colours.Length == original.vertexCount) saddle.Colors = colours;
