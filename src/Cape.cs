@@ -109,7 +109,7 @@ namespace MissingAnimations {
         const float MaxClavicleLift = 10f;
         static bool poseInUpdate;
 
-        static readonly List<object> now = new List<object>();
+        static readonly List<object> owners = new List<object>();
         /// <summary>
         /// held, real, given and always are parallel: index i describes one bone.
         /// </summary>
@@ -126,10 +126,10 @@ namespace MissingAnimations {
             given.Clear();
             always.Clear();
             done.Clear();
-            now.Clear();
-            Body.CopyOwners(now);
+            owners.Clear();
+            Body.CopyOwners(owners);
 
-            foreach (object owner in now) {
+            foreach (object owner in owners) {
                 Behaviour behaviour = owner as Behaviour;
                 IPreCloth pre = owner as IPreCloth;
                 // Only enabled owners that implement IPreCloth write a pose. Their animators go
@@ -176,14 +176,14 @@ namespace MissingAnimations {
             Vector3 down = (hips.position - neck.position).normalized;
             // Clavicles come before upper arms, so each arm direction is measured after its
             // clavicle has moved.
-            Lift(anim.GetBoneTransform(HumanBodyBones.LeftShoulder), anim.GetBoneTransform(HumanBodyBones.LeftUpperArm), down);
-            Lift(anim.GetBoneTransform(HumanBodyBones.RightShoulder), anim.GetBoneTransform(HumanBodyBones.RightUpperArm), down);
+            HoldClavicle(anim.GetBoneTransform(HumanBodyBones.LeftShoulder), anim.GetBoneTransform(HumanBodyBones.LeftUpperArm), down);
+            HoldClavicle(anim.GetBoneTransform(HumanBodyBones.RightShoulder), anim.GetBoneTransform(HumanBodyBones.RightUpperArm), down);
             Hold(anim.GetBoneTransform(HumanBodyBones.LeftUpperArm), anim.GetBoneTransform(HumanBodyBones.LeftLowerArm), down);
             Hold(anim.GetBoneTransform(HumanBodyBones.RightUpperArm), anim.GetBoneTransform(HumanBodyBones.RightLowerArm), down);
         }
 
         // A clavicle raised more than a little above level is brought back to it.
-        static void Lift(Transform clav, Transform arm, Vector3 down) {
+        static void HoldClavicle(Transform clav, Transform arm, Vector3 down) {
             if (!clav || !arm) return;
             Vector3 dir = arm.position - clav.position;
             if (dir.sqrMagnitude < 1e-6f) return;

@@ -242,13 +242,13 @@ namespace MissingAnimations
             // A failure only logs a warning and skips this frame's drawing.
             try
             {
-                bool pulling;
-                Vagon c = Net.Cart(player, out pulling);
+                bool tieOn;
+                Vagon c = Net.Cart(player, out tieOn);
                 if (!CartGeometry.IsCart(c)) return;
                 LineRenderer vanilla = fRope(c);
                 // Only drawn while the cart has its vanilla rope renderer.
                 if (!vanilla) return;
-                Draw(c, vanilla, pulling);
+                Draw(c, vanilla, tieOn);
             }
             catch (Exception e) { Debug.LogWarning("[MissingAnimations] Cart harness failed: " + e.Message); }
         }
@@ -285,22 +285,22 @@ namespace MissingAnimations
                 L.Add(BeltPoint(fh, d, StrapW, 0)); R.Add(BeltPoint(fh, d, -StrapW, 0));
             }
             Strip(beltMesh, L, R, BeltRound, (open / 360f) - BuckleU);
-            Vector3 tieR = (handR.position + midR.position) * 0.5f, tieL = (handL.position + midL.position) * 0.5f;
-            StrapX(strapMeshR, fh, f1, f2, 1f, tt, StrapR, tieR);
-            StrapX(strapMeshL, fh, f1, f2, -1f, tt, StrapL, tieL);
-            TieRope(ropeR, fh, 1f, cart.m_lineAttachPoints0.position, tieR, tt, TieR);
-            TieRope(ropeL, fh, -1f, cart.m_lineAttachPoints1.position, tieL, tt, TieL);
+            Vector3 gripR = (handR.position + midR.position) * 0.5f, gripL = (handL.position + midL.position) * 0.5f;
+            StrapX(strapMeshR, fh, f1, f2, 1f, tt, StrapR, gripR);
+            StrapX(strapMeshL, fh, f1, f2, -1f, tt, StrapL, gripL);
+            TieRope(ropeR, fh, 1f, cart.m_lineAttachPoints0.position, gripR, tt, TieR);
+            TieRope(ropeL, fh, -1f, cart.m_lineAttachPoints1.position, gripL, tt, TieL);
             return true;
         }
 
         // Each strap runs from the belt up the chest, over the shoulder and down the back to the belt.
         private void StrapX(Mesh mesh, Frame fh, Frame f1, Frame f2, float sx, float tt, float[] k, Vector3 hand)
         {
-            Vector3 back = BeltPoint(fh, -sx * StrapFront, StrapW, 0);
-            Vector3 armpit = BeltPoint(fh, 180f + sx * 35f, StrapW, 0);
-            List<Vector3> local = new List<Vector3>
+            Vector3 frontEnd = BeltPoint(fh, -sx * StrapFront, StrapW, 0);
+            Vector3 backEnd = BeltPoint(fh, 180f + sx * 35f, StrapW, 0);
+            List<Vector3> path = new List<Vector3>
             {
-                back,
+                frontEnd,
                 f1.P(new Vector3(-sx * 0.040f, 1.300f, 0.180f) - Spine1Piv),
                 f1.P(new Vector3(sx * StrapGap, 1.420f, 0.172f) - Spine1Piv),
                 f2.P(new Vector3(sx * 0.110f, 1.629f, 0.143f) - Spine2Piv),
@@ -308,7 +308,7 @@ namespace MissingAnimations
                 f2.P(new Vector3(sx * 0.110f, 1.629f, -0.232f) - Spine2Piv),
                 f1.P(new Vector3(sx * StrapGap, 1.420f, -0.210f) - Spine1Piv),
                 f1.P(new Vector3(-sx * 0.040f, 1.300f, -0.202f) - Spine1Piv),
-                armpit
+                backEnd
             };
             // Before k[2] of the tie the strap takes a shorter path. Otherwise, and when no tie is
             // running, the full path is used.
@@ -317,25 +317,25 @@ namespace MissingAnimations
                 if (tt < k[0])
                 {
                     // Not yet taken: it hangs from the belt at the side.
-                    local = new List<Vector3> { BeltPoint(fh, sx * 118f, -0.17f, StrapW), armpit };
+                    path = new List<Vector3> { BeltPoint(fh, sx * 118f, -0.17f, StrapW), backEnd };
                 }
                 else if (tt < k[1])
                 {
                     // Taking up: it runs from the hand to the back of the belt.
-                    local = new List<Vector3> { hand, armpit };
+                    path = new List<Vector3> { hand, backEnd };
                 }
                 else
                 {
                     // Laid over the shoulder: from the hand it joins the path at the shoulder.
-                    int wrap = hand.y < local[3].y ? 3 : 4;
+                    int wrap = hand.y < path[3].y ? 3 : 4;
                     // A hand below the front shoulder point joins the path at index 3, otherwise
                     // at the shoulder top, index 4. The points before that index are dropped.
-                    local = local.GetRange(wrap, local.Count - wrap);
-                    local.Insert(0, hand);
+                    path = path.GetRange(wrap, path.Count - wrap);
+                    path.Insert(0, hand);
                 }
             }
             // Eight samples per segment, so the nine full-path points give 65.
-            List<Vector3> pts = Spline(local, 8);
+            List<Vector3> pts = Spline(path, 8);
             List<Vector3> L = new List<Vector3>(), R = new List<Vector3>();
             Vector3 a = hips.position, axis = neck.position - hips.position;
             for (int i = 0; i < pts.Count; ++i)
@@ -396,9 +396,9 @@ namespace MissingAnimations
             for (int i = 0; i <= 36; ++i)
             {
                 float u = i / 36f;
-                float rr = sx * (82f + 16f * u), a = u * 4f * Mathf.PI;
+                float deg = sx * (82f + 16f * u), a = u * 4f * Mathf.PI;
                 float x = 0.024f * Mathf.Cos(a), y = 0.062f * Mathf.Sin(a);
-                pts.Add(BeltPoint(fh, rr, y, x));
+                pts.Add(BeltPoint(fh, deg, y, x));
             }
             pts.Add(tip);
             lr.positionCount = pts.Count;
@@ -512,25 +512,25 @@ namespace MissingAnimations
 
         private void PoseTie()
         {
-            float raw = TieTime;
-            if (raw < 0) return;
+            float clipT = TieTime;
+            if (clipT < 0) return;
             // Past the clip's end the tie stops until it is started again.
-            if (raw >= tie.End) { tieStart = -1f; return; }
+            if (clipT >= tie.End) { tieStart = -1f; return; }
             // The weight fades in over the first 0.2 and out over the last 0.35 of clip time, so
             // the blend does not snap.
-            float w = Body.Smooth(0f, 0.2f, raw) * (1f - Body.Smooth(tie.End - 0.35f, tie.End, raw));
-            float ft = tie.Frame(raw);
+            float w = Body.Smooth(0f, 0.2f, clipT) * (1f - Body.Smooth(tie.End - 0.35f, tie.End, clipT));
+            float ft = tie.Frame(clipT);
             // The second key is clamped to the last one.
             int k = (int)ft, k2 = Mathf.Min(k + 1, tie.Times.Length - 1);
             float kf = ft - k;
             // Maps clip rotations to world space by matching the clip's hips to the current hips,
             // so the upper body turns with the game's hips.
-            Quaternion earth = hips.rotation * Quaternion.Inverse(Quaternion.Slerp(tie.Rotations[k, tieHips], tie.Rotations[k2, tieHips], kf));
+            Quaternion clipToWorld = hips.rotation * Quaternion.Inverse(Quaternion.Slerp(tie.Rotations[k, tieHips], tie.Rotations[k2, tieHips], kf));
             for (int i = 0; i < tieBones.Length; i++)
             {
                 Transform b = tieBones[i];
                 if (!b || !tieUpper[i]) continue;
-                b.rotation = Quaternion.Slerp(b.rotation, earth * Quaternion.Slerp(tie.Rotations[k, i], tie.Rotations[k2, i], kf), w);
+                b.rotation = Quaternion.Slerp(b.rotation, clipToWorld * Quaternion.Slerp(tie.Rotations[k, i], tie.Rotations[k2, i], kf), w);
             }
         }
     }

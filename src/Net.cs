@@ -61,9 +61,9 @@ namespace MissingAnimations {
             return s ? s.m_attachPoint : null;
         }
 
-        internal static Vagon Cart(Player p, out bool pulling) {
+        internal static Vagon Cart(Player p, out bool tieOn) {
             Vagon v = Find<Vagon>(p, KCart);
-            pulling = v && Zdo(p).GetBool(KTie);
+            tieOn = v && Zdo(p).GetBool(KTie);
             return v;
         }
     }

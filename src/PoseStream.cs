@@ -36,7 +36,7 @@ namespace MissingAnimations
         private Player player;
         private Transform visual;
         private Transform[] bones;
-        private bool found;
+        private bool lookedUp;
 
         private Climber climber;
         private Dismounter dismounter;
@@ -94,8 +94,8 @@ namespace MissingAnimations
         /// </summary>
         private bool Find()
         {
-            if (found) return bones != null && visual;
-            found = true;
+            if (lookedUp) return bones != null && visual;
+            lookedUp = true;
             GameObject vis = fVisual(player);
             var vt = vis ? vis.transform : null;
             // A player without its own visual gets the controller itself back.
@@ -204,8 +204,8 @@ namespace MissingAnimations
                 if (!bones[i]) continue;
                 w.Write(Pack(bones[i].localRotation));
             }
-            Write(w, bones[(int)HumanBodyBones.Hips].localPosition);
-            Write(w, visual.localPosition);
+            WriteV(w, bones[(int)HumanBodyBones.Hips].localPosition);
+            WriteV(w, visual.localPosition);
             w.Write(Pack(visual.localRotation));
             w.Flush();
             z.Set(Net.KPose, ms.ToArray());
@@ -213,7 +213,7 @@ namespace MissingAnimations
             z.Set(Net.KPoseSeq, ++seq);
         }
 
-        private static void Write(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
+        private static void WriteV(BinaryWriter w, Vector3 v) { w.Write(v.x); w.Write(v.y); w.Write(v.z); }
         private static Vector3 ReadV(BinaryReader r) { return new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); }
 
         /// <summary>
@@ -314,10 +314,10 @@ namespace MissingAnimations
             if (z == null || !Find()) { Release(); return; }
 
             // A read happens only when the sequence changes, so each payload is decoded once.
-            int seq = z.GetInt(Net.KPoseSeq, 0);
-            if (seq != lastSeq)
+            int remoteSeq = z.GetInt(Net.KPoseSeq, 0);
+            if (remoteSeq != lastSeq)
             {
-                lastSeq = seq;
+                lastSeq = remoteSeq;
                 var s = Read(z.GetByteArray(Net.KPose, null));
                 if (s != null) Arrive(s);
             }
